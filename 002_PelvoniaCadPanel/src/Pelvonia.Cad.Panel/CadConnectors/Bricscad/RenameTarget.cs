@@ -1,0 +1,8 @@
+namespace Pelvonia.Cad.Panel.CadConnectors.Bricscad;
+
+internal enum RenameTarget
+{
+	Layout,
+	Block,
+	Layer
+}
