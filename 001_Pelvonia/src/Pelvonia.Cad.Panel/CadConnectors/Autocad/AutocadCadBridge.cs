@@ -1,8 +1,3 @@
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Runtime;
 using Pelvonia.Cad.Panel.Constants;
 using Pelvonia.Cad.Panel.Interfaces;
 using Pelvonia.Cad.Panel.Models;
