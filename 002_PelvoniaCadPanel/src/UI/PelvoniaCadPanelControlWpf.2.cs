@@ -1,13 +1,4 @@
-using Pelvonia.Cad.KCD;
-using Pelvonia.Cad.Core.Constants;
-using Pelvonia.Cad.DataExchange.Interfaces;
-using Pelvonia.Cad.DataExchange.Models;
-using Pelvonia.Cad.DataExchange.Services;
-using Pelvonia.Cad.Panel.CommandHandler;
-using Pelvonia.Cad.Panel.Component;
 using Pelvonia.Cad.Panel.Git;
-using Pelvonia.Cad.Panel.Helpers;
-using Pelvonia.Cad.Panel.Library;
 using SyroMex;
 using SyroMex.Models;
 using System;
@@ -26,7 +17,7 @@ namespace Pelvonia.Cad.Panel.UI
     {
         private enum StatusTarget { XData, Settings, Components, ComponentList, Library, FileRepo }
 
-        private async Task UpdateRepoStatus()
+        private async Task RepoStatusAsync()
         {
             var repoId = GetSelectedRepoId();
             if (repoId <= 0)
@@ -59,7 +50,7 @@ namespace Pelvonia.Cad.Panel.UI
                     {
                         (behind, ahead) = await WithAuthenticatedRemoteAsync(repoId, localRoot, async (access, effectiveUrl) =>
                         {
-                            return await GetRepoAheadBehindWithPatAsync(access.Pat, effectiveUrl ?? access.RemoteUrl, localRoot);
+                            return await GetRepoAheadBehindWithPatAsync(access.Token ?? "", access.GitUrl ?? "", localRoot);
                         }).ConfigureAwait(true);
                     }
                     catch (Exception authEx)
@@ -263,6 +254,30 @@ namespace Pelvonia.Cad.Panel.UI
             } // end using StartRepoFetchIndicator
             UpdatePullButtonText(behind);
             UpdatePushButtonText(ahead);
+        }
+
+        /// <summary>
+        /// Fetches origin (which carries the token while the caller runs) and counts commits behind and ahead of it.
+        /// </summary>
+        private async Task<(int behind, int ahead)> GetRepoAheadBehindWithPatAsync(string pat, string remoteUrl, string localRoot)
+        {
+            var fetchResult = await GitRunner.RunAsync(localRoot, "fetch origin --prune", GetNewCancellationToken()).ConfigureAwait(true);
+            if (!fetchResult.Success)
+            {
+                var detail = (fetchResult.StdErr ?? fetchResult.StdOut ?? "").Trim();
+                throw new InvalidOperationException($"git fetch from {remoteUrl} failed: " + (string.IsNullOrEmpty(pat) ? detail : detail.Replace(pat, "***")));
+            }
+            int behind = 0, ahead = 0;
+            var branchResult = await GitRunner.RunAsync(localRoot, "rev-parse --abbrev-ref HEAD", GetNewCancellationToken()).ConfigureAwait(true);
+            if (branchResult.Success && !string.IsNullOrWhiteSpace(branchResult.StdOut))
+            {
+                var branch = (branchResult.StdOut ?? "").Trim();
+                var behindResult = await GitRunner.RunAsync(localRoot, "rev-list --count HEAD..origin/" + branch, GetNewCancellationToken()).ConfigureAwait(true);
+                var aheadResult = await GitRunner.RunAsync(localRoot, "rev-list --count origin/" + branch + "..HEAD", GetNewCancellationToken()).ConfigureAwait(true);
+                int.TryParse((behindResult.StdOut ?? "").Trim(), out behind);
+                int.TryParse((aheadResult.StdOut ?? "").Trim(), out ahead);
+            }
+            return (behind, ahead);
         }
     }
 }

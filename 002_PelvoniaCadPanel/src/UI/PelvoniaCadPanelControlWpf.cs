@@ -328,7 +328,7 @@ namespace Pelvonia.Cad.Panel.UI
             }
         }
 
-        private void UpdateRepoCommitHistory(IReadOnlyList<(string Hash, string Date, string Time, string Author, string Summary, bool IsCurrent)>? remoteCommits, IReadOnlyList<(string Hash, string Date, string Time, string Author, string Summary)>? localCommits, string currentBranch = "")
+        private void UpdateRepoCommitHistory(IReadOnlyList<(string Hash, string Author, string Date, string Time, string Summary, bool IsCurrent)>? remoteCommits, IReadOnlyList<(string Hash, string Author, string Date, string Time, string Summary)>? localCommits, string currentBranch = "")
         {
             var colorHash   = Color.FromRgb(100, 180, 255);   // #64B4FF — blue
             var colorCurHash = Color.FromRgb(255, 120, 180);  // #FF78B4 — pink (current commit)

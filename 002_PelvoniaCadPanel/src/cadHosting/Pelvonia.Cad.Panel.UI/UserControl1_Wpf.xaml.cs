@@ -20,8 +20,6 @@ using SyroMex.Models;
 using Pelvonia.Cad.Panel.Models;
 using Pelvonia.Cad.Panel.Interfaces;
 using Pelvonia.Cad.Panel.Git;
-using Pelvonia.Cad.Panel.UI.Converters;
-using Pelvonia.Cad.Panel.UI.Dialogs;
 using Pelvonia.Cad.Panel.UI.Tabs;
 
 namespace Pelvonia.Cad.Panel.UI
@@ -124,24 +122,6 @@ namespace Pelvonia.Cad.Panel.UI
         private string _xdataCadUnavailableMessage;
         private bool _xdataIsLoading;
 
-        internal Grid MainGrid;
-        internal TabControl MainTabs;
-        internal TabItem TabSettings;
-        internal SettingsTab SettingsTabControl;
-        internal TabItem TabRepository;
-        internal RepositoryTab RepositoryTabControl;
-        internal TabItem TabXData;
-        internal XDataTab XDataTabControl;
-        internal TabItem TabLayouts;
-        internal LayoutsTab LayoutsTabControl;
-        internal TabItem TabRepositoryComponents;
-        internal RepositoryComponentsTab RepositoryComponentsTabControl;
-        internal TabItem TabLocalComponentList;
-        internal LocalComponentListTab LocalComponentListTabControl;
-        internal TabItem TabLibrary;
-        internal LibraryTab LibraryTabControl;
-        internal TabItem TabFileRepository;
-        internal FileRepositoryTab FileRepositoryTabControl;
 
         public PelvoniaCadPanelControlWpf()
         {
@@ -218,47 +198,6 @@ namespace Pelvonia.Cad.Panel.UI
             {
                 UninstallKeyboardHook();
             };
-        }
-
-        private void InitializeComponent()
-        {
-            MainGrid = new Grid { Name = "MainGrid" };
-            MainTabs = new TabControl { Name = "MainTabs" };
-
-            SettingsTabControl = new SettingsTab { Name = "SettingsTabControl" };
-            TabSettings = new TabItem { Name = "TabSettings", Content = SettingsTabControl };
-            MainTabs.Items.Add(TabSettings);
-
-            RepositoryTabControl = new RepositoryTab { Name = "RepositoryTabControl" };
-            TabRepository = new TabItem { Name = "TabRepository", Content = RepositoryTabControl };
-            MainTabs.Items.Add(TabRepository);
-
-            XDataTabControl = new XDataTab { Name = "XDataTabControl" };
-            TabXData = new TabItem { Name = "TabXData", Content = XDataTabControl };
-            MainTabs.Items.Add(TabXData);
-
-            LayoutsTabControl = new LayoutsTab { Name = "LayoutsTabControl" };
-            TabLayouts = new TabItem { Name = "TabLayouts", Content = LayoutsTabControl };
-            MainTabs.Items.Add(TabLayouts);
-
-            RepositoryComponentsTabControl = new RepositoryComponentsTab { Name = "RepositoryComponentsTabControl" };
-            TabRepositoryComponents = new TabItem { Name = "TabRepositoryComponents", Content = RepositoryComponentsTabControl };
-            MainTabs.Items.Add(TabRepositoryComponents);
-
-            LocalComponentListTabControl = new LocalComponentListTab { Name = "LocalComponentListTabControl" };
-            TabLocalComponentList = new TabItem { Name = "TabLocalComponentList", Content = LocalComponentListTabControl };
-            MainTabs.Items.Add(TabLocalComponentList);
-
-            LibraryTabControl = new LibraryTab { Name = "LibraryTabControl" };
-            TabLibrary = new TabItem { Name = "TabLibrary", Content = LibraryTabControl };
-            MainTabs.Items.Add(TabLibrary);
-
-            FileRepositoryTabControl = new FileRepositoryTab { Name = "FileRepositoryTabControl" };
-            TabFileRepository = new TabItem { Name = "TabFileRepository", Content = FileRepositoryTabControl };
-            MainTabs.Items.Add(TabFileRepository);
-
-            MainGrid.Children.Add(MainTabs);
-            Content = MainGrid;
         }
 
         private static void EnsureAtLeastOneCheckboxChecked(object sender, CheckBox checkboxA, CheckBox checkboxB)
@@ -513,10 +452,10 @@ namespace Pelvonia.Cad.Panel.UI
                     {
                         _xdataCad.SubscribeToSelectionChanges(() =>
                         {
-                            RefreshXDataFromCad(switchToTab: true);
+                            RefreshXDataFromCad(force: true);
                         });
                     }
-                    RefreshXDataFromCad(switchToTab: true);
+                    RefreshXDataFromCad(force: true);
                     break;
 
                 case "TabSettings":

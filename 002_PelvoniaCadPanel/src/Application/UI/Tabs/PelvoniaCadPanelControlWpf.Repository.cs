@@ -1,4 +1,3 @@
-using Bricscad.PlottingServices;
 using Pelvonia.Cad.Panel.Constants;
 using Pelvonia.Cad.Panel.Git;
 using Pelvonia.Cad.Panel.Utilities;
@@ -38,13 +37,13 @@ namespace Pelvonia.Cad.Panel.UI
         {
             if (_session == null || _client == null)
             {
-                AppendLibraryStatus("Please login first.", isError: false, appendToLog: true);
+                AppendLibraryStatus("Please login first.", isError: false, isWarning: true);
                 return;
             }
 
             if (_libraryRepoId <= 0)
             {
-                AppendLibraryStatus("Please select a repository first.", isError: false, appendToLog: true);
+                AppendLibraryStatus("Please select a repository first.", isError: false, isWarning: true);
                 return;
             }
 
@@ -270,7 +269,7 @@ namespace Pelvonia.Cad.Panel.UI
             return path;
         }
 
-        private void AppendRepoStatus(string line, bool isError = false)
+        private void AppendRepoStatus(string line, bool isError = false, bool clear = false)
         {
             if (RtbRepoStatus == null)
                 return;

@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.ComponentModel;
-using Pelvonia.Cad.Panel.Services;
 using Pelvonia.Cad.Panel.Models;
 
 

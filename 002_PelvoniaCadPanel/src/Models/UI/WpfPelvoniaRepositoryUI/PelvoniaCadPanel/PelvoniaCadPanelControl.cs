@@ -104,7 +104,7 @@ namespace Pelvonia.Cad.Panel.UI
         /// <summary>
         /// Performs login and loads repositories into the repository selection ComboBox.
         /// </summary>
-        private async System.Threading.Tasks.Task LoginAndLoadAsync(string urlRaw, string db, string user, string pass)
+        private async System.Threading.Tasks.Task LoginAsync(string urlRaw, string db, string user, string pass)
         {
             var normalizedUrl = NormalizeBaseUrlForClient(urlRaw);
 

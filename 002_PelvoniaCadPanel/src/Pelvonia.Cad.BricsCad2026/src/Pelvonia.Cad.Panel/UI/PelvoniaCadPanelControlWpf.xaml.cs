@@ -1,6 +1,5 @@
 #nullable disable
 using Pelvonia.Cad.Panel.Constants;
-using Pelvonia.Cad.Panel.Managers;
 using Pelvonia.Cad.Panel.Models;
 using Pelvonia.Cad.Panel.UI.Tabs;
 using Pelvonia.Cad.Panel.Utilities;
@@ -168,13 +167,13 @@ namespace Pelvonia.Cad.Panel.UI
         {
             if (item.Component == null || string.IsNullOrWhiteSpace(item.Component.Name))
             {
-                AppendLibraryStatus("Component not found.", error: true);
+                AppendLibraryStatus("Component not found.", isError: true);
                 return;
             }
 
             if (_xdataCad == null)
             {
-                AppendLibraryStatus("CAD application not available.", error: true);
+                AppendLibraryStatus("CAD application not available.", isError: true);
                 return;
             }
 
@@ -213,14 +212,14 @@ namespace Pelvonia.Cad.Panel.UI
             // Get active layout
             if (!_xdataCad.GetCurrentActiveLayout(out var layoutName, out var layoutErr))
             {
-                AppendLibraryStatus($"Could not get active layout: {layoutErr}", error: true);
+                AppendLibraryStatus($"Could not get active layout: {layoutErr}", isError: true);
                 return;
             }
 
             // Check for existing link blocks
             if (!_xdataCad.GetLayoutLinkBlocks(layoutName, mappings, out var existingRows, out var existingTags, out var getErr))
             {
-                AppendLibraryStatus($"Could not get link blocks: {getErr}", error: true);
+                AppendLibraryStatus($"Could not get link blocks: {getErr}", isError: true);
                 return;
             }
 
@@ -231,19 +230,19 @@ namespace Pelvonia.Cad.Panel.UI
             if (existingRows != null && existingRows.Count > 0)
             {
                 // Find highest Y empty link block
-                var highestEmptyRow = existingRows.OrderByDescending(r => r.Y).First();
+                var highestEmptyRow = existingRows.OrderByDescending(r => r.YPosition).First();
 
                 // Get minimum block height
                 if (!_xdataCad.GetLinkBlockMinBBoxHeight(layoutName, mappings, out var minHeight, out var heightErr))
                 {
-                    AppendLibraryStatus($"Could not calculate block height: {heightErr}", error: true);
+                    AppendLibraryStatus($"Could not calculate block height: {heightErr}", isError: true);
                     return;
                 }
 
                 // Insert and move block above
                 if (!_xdataCad.InsertBlockAndMoveAboveUp(highestEmptyRow.BlockHandle, layoutName, mappings, minHeight, out var newBlockHandle, out var insertErr))
                 {
-                    AppendLibraryStatus($"Could not insert link block: {insertErr}", error: true);
+                    AppendLibraryStatus($"Could not insert link block: {insertErr}", isError: true);
                     return;
                 }
 
@@ -262,7 +261,7 @@ namespace Pelvonia.Cad.Panel.UI
                         // Save changes
                         if (!_xdataCad.SetLayoutLinkBlocks(layoutName, mappings, updatedRows, out var saveErr))
                         {
-                            AppendLibraryStatus($"Inserted block but could not set component name: {saveErr}", error: false);
+                            AppendLibraryStatus($"Inserted block but could not set component name: {saveErr}", isError: false);
                             return;
                         }
                     }
@@ -280,7 +279,7 @@ namespace Pelvonia.Cad.Panel.UI
         {
             if (_xdataCad == null)
             {
-                AppendLibraryStatus("CAD application not available.", error: true);
+                AppendLibraryStatus("CAD application not available.", isError: true);
                 return;
             }
 
@@ -311,7 +310,7 @@ namespace Pelvonia.Cad.Panel.UI
 
             if (string.IsNullOrWhiteSpace(blockFilePath) || !System.IO.File.Exists(blockFilePath))
             {
-                AppendLibraryStatus($"Block '{blockName}.dwg' not found.", error: true);
+                AppendLibraryStatus($"Block '{blockName}.dwg' not found.", isError: true);
                 return;
             }
 
@@ -320,7 +319,7 @@ namespace Pelvonia.Cad.Panel.UI
             {
                 if (!string.IsNullOrWhiteSpace(insertErr))
                 {
-                    AppendLibraryStatus($"Failed to insert block: {insertErr}", error: true);
+                    AppendLibraryStatus($"Failed to insert block: {insertErr}", isError: true);
                 }
                 else
                 {
@@ -340,13 +339,13 @@ namespace Pelvonia.Cad.Panel.UI
         {
             if (_session == null || _client == null)
             {
-                AppendComponentsStatus("Please login first.", error: false, showSpinner: true);
+                AppendComponentsStatus("Please login first.", isError: false);
                 return;
             }
 
             if (_activeRepoId <= 0)
             {
-                AppendComponentsStatus("Please select a repository first.", error: false, showSpinner: true);
+                AppendComponentsStatus("Please select a repository first.", isError: false);
                 return;
             }
 
@@ -377,7 +376,7 @@ namespace Pelvonia.Cad.Panel.UI
             catch (Exception ex)
             {
                 var errMsg = "Failed to load components: " + ex.Message;
-                AppendComponentsStatus(errMsg, error: true);
+                AppendComponentsStatus(errMsg, isError: true);
             }
         }
 
@@ -593,7 +592,7 @@ namespace Pelvonia.Cad.Panel.UI
 
             if (file == null || file.FileAttachment == null || file.FileAttachment.Count == 0)
             {
-                AppendLibraryStatus("File attachment not found.", error: true);
+                AppendLibraryStatus("File attachment not found.", isError: true);
                 return;
             }
 
@@ -607,7 +606,7 @@ namespace Pelvonia.Cad.Panel.UI
 
                 if (attachment == null || string.IsNullOrWhiteSpace(attachment.Datas))
                 {
-                    AppendLibraryStatus("File data not found.", error: true);
+                    AppendLibraryStatus("File data not found.", isError: true);
                     return;
                 }
 
@@ -628,7 +627,7 @@ namespace Pelvonia.Cad.Panel.UI
 
                 if (!ok)
                 {
-                    AppendLibraryStatus("Failed to insert drawing. This feature requires CAD runtime.", error: true);
+                    AppendLibraryStatus("Failed to insert drawing. This feature requires CAD runtime.", isError: true);
                     return;
                 }
 
@@ -636,7 +635,7 @@ namespace Pelvonia.Cad.Panel.UI
             }
             catch (Exception ex)
             {
-                AppendLibraryStatus("Error: " + ex.Message, error: true);
+                AppendLibraryStatus("Error: " + ex.Message, isError: true);
             }
         }
 
@@ -747,19 +746,19 @@ namespace Pelvonia.Cad.Panel.UI
         {
             if (_xdataCad == null)
             {
-                ShowInfo("CAD API not available.", error: true);
+                ShowInfo("CAD API not available.", isError: true);
                 return false;
             }
 
             if (!_xdataCad.HasActiveDocument)
             {
-                ShowInfo("No active document.", error: true);
+                ShowInfo("No active document.", isError: true);
                 return false;
             }
 
             if (!_xdataCad.InsertDrawingFile(filePath, out var insertErr))
             {
-                ShowInfo("Insert failed: " + insertErr, error: true);
+                ShowInfo("Insert failed: " + insertErr, isError: true);
                 return false;
             }
 

@@ -10,13 +10,9 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using Pelvonia.Cad.Panel.Models;
 using Pelvonia.Cad.Panel.Constants;
-using Pelvonia.Cad.Panel.Services;
 using Pelvonia.Cad.Panel.CadConnectors;
 using Pelvonia.Cad.Panel.Utilities;
 using Pelvonia.Cad.Panel.UI.Tabs;
-using PelvoniaCadPanel.BricsCad.App.Services;
-using PelvoniaCadPanel.BricsCad.Services;
-using PelvoniaCad.Panel.Common.UI;
 
 namespace Pelvonia.Cad.Panel.UI
 {
