@@ -203,7 +203,7 @@ namespace Pelvonia.Cad.Panel.UI
                 return;
             }
 
-            var mapping = mappings.FirstOrDefault(m => string.Equals(m.LibraryLinkBlockName, selectedLinkBlock, StringComparison.OrdinalIgnoreCase));
+            var mapping = mappings.FirstOrDefault(m => string.Equals(m.BlockName, selectedLinkBlock, StringComparison.OrdinalIgnoreCase));
             if (mapping == null)
             {
                 AppendLibraryStatus($"Link block '{selectedLinkBlock}' not found in configuration.");
