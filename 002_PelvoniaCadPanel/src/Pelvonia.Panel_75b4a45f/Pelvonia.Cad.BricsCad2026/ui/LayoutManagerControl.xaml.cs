@@ -1,7 +1,5 @@
-using Pelvonia.Cad.Panel.Commands;
 using Pelvonia.Cad.Panel.Interfaces;
 using Pelvonia.Cad.Panel.Models;
-using Pelvonia.Cad.Panel.Models.Cad;
 using System;
 using System.Collections.Generic;
 using System.Linq;
