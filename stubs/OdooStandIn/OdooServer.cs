@@ -1,6 +1,9 @@
 // Stands in for the Odoo server with the pelvonia repository module, as OdooJsonRpcClient talks to it:
 // /web/database/list, /jsonrpc (common.login, object.execute_kw search_read/create/write), /web/session/authenticate,
 // and the controllers /api/repository/<id>/git-access and /git-sync. Records live in memory, loaded from seed.json.
+// Also stands in for its git host: each repository's bare repo (made on demand under gitRoot) over smart HTTP
+// through `git http-backend`, for the holder of a token that git-access handed out.
+using System.Diagnostics;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -69,6 +72,11 @@ public sealed class OdooServer : IDisposable
         try
         {
             var path = ctx.Request.Url!.AbsolutePath;
+            if (path.StartsWith("/git/"))
+            {
+                await ServeGitAsync(ctx, path);
+                return;
+            }
             var body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
             var request = body.StartsWith('{') ? JsonNode.Parse(body) as JsonObject : null;
             if (request == null || !IsJsonRoute(path))
@@ -83,8 +91,9 @@ public sealed class OdooServer : IDisposable
                 lock (_lock) result = Route(path, request["params"] as JsonObject ?? new JsonObject(), ctx);
                 reply["result"] = result;
             }
-            catch (OdooError e)
+            catch (Exception ex)
             {
+                var e = ex as OdooError ?? new OdooError("builtins." + ex.GetType().Name, ex.Message);
                 reply["error"] = new JsonObject
                 {
                     ["code"] = e.Code,
@@ -188,15 +197,7 @@ public sealed class OdooServer : IDisposable
                 return new JsonArray(records.Where(r => domain.All(leaf => Matches(r, leaf!.AsArray()))).Take(limit)
                     .Select(r => (JsonNode)Read(r, fields ?? r.Select(kv => kv.Key).ToList())).ToArray());
             case "create":
-                var rec = _defaults[model]?.DeepClone().AsObject() ?? new JsonObject();
-                rec["id"] = records.Count == 0 ? 1 : records.Max(r => (int)r["id"]!) + 1;
-                rec["create_date"] = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
-                Assign(rec, pos[0]!.AsObject());
-                if (model == Repositories)
-                    rec["repository_full_name"] = IdOf(rec["subcode_id"]) is int sub
-                        ? $"{DisplayName((string)_many2one["subcode_id"]!, sub)}/{rec["repo_name"]}" : (string?)rec["repo_name"];
-                records.Add(rec);
-                return rec["id"]!.DeepClone();
+                return Create(model, pos[0]!.AsObject())["id"]!.DeepClone();
             case "write":
                 var targets = pos[0]!.AsArray().Select(id => records.FirstOrDefault(r => JsonNode.DeepEquals(r["id"], id))
                     ?? throw new OdooError("odoo.exceptions.MissingError",
@@ -206,6 +207,20 @@ public sealed class OdooServer : IDisposable
             default:
                 throw new OdooError("builtins.AttributeError", $"The method '{a[4]}' does not exist on the model '{model}'");
         }
+    }
+
+    private JsonObject Create(string model, JsonObject values)
+    {
+        var records = _models[model];
+        var rec = _defaults[model]?.DeepClone().AsObject() ?? new JsonObject();
+        rec["id"] = records.Count == 0 ? 1 : records.Max(r => (int)r["id"]!) + 1;
+        rec["create_date"] = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
+        Assign(rec, values);
+        if (model == Repositories)
+            rec["repository_full_name"] = IdOf(rec["subcode_id"]) is int sub
+                ? $"{DisplayName((string)_many2one["subcode_id"]!, sub)}/{rec["repo_name"]}" : (string?)rec["repo_name"];
+        records.Add(rec);
+        return rec;
     }
 
     private JsonObject Read(JsonObject rec, IEnumerable<string> fields)
@@ -269,6 +284,7 @@ public sealed class OdooServer : IDisposable
     private JsonNode GitAccess(int repoId, int uid, string authority)
     {
         var login = (string)Find("res.users", uid)!["login"]!;
+        EnsureBareRepo(repoId);
         var token = NewSecret();
         _tokens[token] = (repoId, login);
         return new JsonObject
@@ -278,8 +294,141 @@ public sealed class OdooServer : IDisposable
         };
     }
 
-    private JsonNode GitSync(int repoId) =>
-        new JsonObject { ["success"] = false, ["error"] = $"Repository {repoId} has no git data yet." };
+    private JsonNode GitSync(int repoId)
+    {
+        var (processed, postprocessed) = Sync(repoId, EnsureBareRepo(repoId));
+        return new JsonObject { ["success"] = true, ["files_processed"] = processed, ["postprocessing_triggered"] = postprocessed };
+    }
+
+    /// <summary>The repository's bare repo; a new one starts with its active file records (first attachment as content).</summary>
+    private string EnsureBareRepo(int repoId)
+    {
+        var bare = Path.Combine(_gitRoot, $"{repoId}.git");
+        if (Directory.Exists(bare)) return bare;
+        Directory.CreateDirectory(_gitRoot);
+        Git(_gitRoot, null, "init", "--bare", "--initial-branch=" + Branch, bare);
+        Git(bare, null, "config", "http.receivepack", "true");
+        var import = new MemoryStream();
+        void Put(string text) => import.Write(Encoding.UTF8.GetBytes(text));
+        const string message = "Repository created in Odoo";
+        Put($"commit refs/heads/{Branch}\ncommitter Odoo <odoo@pelvonia.example> {DateTimeOffset.UtcNow.ToUnixTimeSeconds()} +0000\n");
+        Put($"data {message.Length}\n{message}\n");
+        foreach (var file in RepoFiles(repoId).Where(f => (bool?)f["active"] == true))
+        {
+            var attachment = IdOf((file["file_attachment"] as JsonArray)?.FirstOrDefault()) is int a ? Find("ir.attachment", a) : null;
+            var content = (string?)attachment?["datas"] is string datas ? Convert.FromBase64String(datas) : [];
+            Put($"M 100644 inline {RepoPath(file)}\ndata {content.Length}\n");
+            import.Write(content);
+            Put("\n");
+        }
+        Git(bare, import.ToArray(), "fast-import", "--quiet");
+        Sync(repoId, bare);
+        return bare;
+    }
+
+    /// <summary>Reads the branch's tree into the repository's file records: new, changed, gone (inactive).</summary>
+    private (int Processed, int Postprocessed) Sync(int repoId, string bare)
+    {
+        var tree = Encoding.UTF8.GetString(Git(bare, null, "ls-tree", "-r", "-z", Branch))
+            .Split('\0', StringSplitOptions.RemoveEmptyEntries).Select(e => e.Split('\t', 2))
+            .ToDictionary(e => e[1], e => e[0].Split(' ')[2]); // path -> blob
+        int processed = 0, postprocessed = 0;
+        foreach (var (path, blob) in tree)
+        {
+            var rec = RepoFiles(repoId).FirstOrDefault(f => RepoPath(f) == path);
+            if (rec != null && (string?)rec["git_blob"] == blob && (bool?)rec["active"] == true) continue;
+            var slash = path.LastIndexOf('/');
+            rec ??= Create(Files, new JsonObject
+            {
+                ["repository_id"] = repoId, ["name"] = path[(slash + 1)..], ["path_to_file"] = "/" + path[..Math.Max(slash, 0)],
+                ["file_type"] = Path.GetExtension(path).TrimStart('.').ToLowerInvariant()
+            });
+            rec["git_blob"] = blob;
+            rec["active"] = true;
+            processed++;
+            if ((string?)rec["file_type"] == "dwg") postprocessed++;
+        }
+        foreach (var gone in RepoFiles(repoId).Where(f => (bool?)f["active"] == true && !tree.ContainsKey(RepoPath(f))))
+        {
+            gone["active"] = false;
+            processed++;
+        }
+        return (processed, postprocessed);
+    }
+
+    private List<JsonObject> RepoFiles(int repoId) => _models[Files].Where(f => IdOf(f["repository_id"]) == repoId).ToList();
+
+    private static string RepoPath(JsonObject file) =>
+        (((string?)file["path_to_file"] ?? "").Trim('/') + "/" + (string?)file["name"]).TrimStart('/');
+
+    private static byte[] Git(string workDir, byte[]? input, params string[] args)
+    {
+        var psi = new ProcessStartInfo("git", args)
+            { WorkingDirectory = workDir, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        using var p = Process.Start(psi)!;
+        var err = p.StandardError.ReadToEndAsync();
+        p.StandardInput.BaseStream.Write(input ?? []);
+        p.StandardInput.Close();
+        var output = new MemoryStream();
+        p.StandardOutput.BaseStream.CopyTo(output);
+        p.WaitForExit();
+        return p.ExitCode == 0 ? output.ToArray() : throw new InvalidOperationException($"git {args[0]}: {err.Result}");
+    }
+
+    private static readonly Regex GitRoute = new(@"^/git/(\d+)\.git/");
+
+    /// <summary>git smart HTTP through `git http-backend` (CGI), for the user and token that git-access issued.</summary>
+    private async Task ServeGitAsync(HttpListenerContext ctx, string path)
+    {
+        var (req, resp) = (ctx.Request, ctx.Response);
+        var route = GitRoute.Match(path);
+        var auth = req.Headers["Authorization"] is string h && h.StartsWith("Basic ")
+            ? Encoding.UTF8.GetString(Convert.FromBase64String(h[6..])).Split(':', 2) : [];
+        bool allowed;
+        lock (_lock)
+            allowed = route.Success && auth.Length == 2 && _tokens.TryGetValue(auth[1], out var t)
+                      && t.RepoId == int.Parse(route.Groups[1].Value) && t.Login == auth[0];
+        if (!allowed)
+        {
+            resp.AddHeader("WWW-Authenticate", "Basic realm=\"Pelvonia git\"");
+            await WriteAsync(resp, 401, "text/plain", "Authentication required");
+            return;
+        }
+        var psi = new ProcessStartInfo("git", "http-backend")
+            { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.Environment["GIT_PROJECT_ROOT"] = _gitRoot;
+        psi.Environment["GIT_HTTP_EXPORT_ALL"] = "1";
+        psi.Environment["PATH_INFO"] = path["/git".Length..];
+        psi.Environment["REQUEST_METHOD"] = req.HttpMethod;
+        psi.Environment["QUERY_STRING"] = req.Url!.Query.TrimStart('?');
+        psi.Environment["CONTENT_TYPE"] = req.ContentType ?? "";
+        psi.Environment["REMOTE_USER"] = auth[0];
+        psi.Environment["REMOTE_ADDR"] = req.RemoteEndPoint.Address.ToString();
+        psi.Environment["HTTP_CONTENT_ENCODING"] = req.Headers["Content-Encoding"] ?? "";
+        psi.Environment["GIT_PROTOCOL"] = req.Headers["Git-Protocol"] ?? "";
+        using var p = Process.Start(psi)!;
+        _ = p.StandardError.ReadToEndAsync();
+        var feed = Task.Run(async () =>
+        {
+            await req.InputStream.CopyToAsync(p.StandardInput.BaseStream);
+            p.StandardInput.Close();
+        });
+        var output = p.StandardOutput.BaseStream;
+        var head = new StringBuilder();
+        for (int b; !head.ToString().EndsWith("\n\n") && !head.ToString().EndsWith("\r\n\r\n") && (b = output.ReadByte()) >= 0;)
+            head.Append((char)b);
+        foreach (var line in head.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            var (name, value) = (line[..line.IndexOf(':')], line[(line.IndexOf(':') + 1)..].Trim());
+            if (name == "Status") resp.StatusCode = int.Parse(value[..3]);
+            else if (name == "Content-Type") resp.ContentType = value;
+            else if (name != "Content-Length") resp.AddHeader(name, value);
+        }
+        resp.SendChunked = true;
+        await output.CopyToAsync(resp.OutputStream);
+        try { await feed; } catch (IOException) { } // the backend may stop reading early
+        await p.WaitForExitAsync();
+    }
 
     private sealed class OdooError(string name, string message, int code = 200, string title = "Odoo Server Error") : Exception(message)
     {

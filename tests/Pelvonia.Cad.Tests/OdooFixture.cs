@@ -13,9 +13,9 @@ public sealed class OdooFixture : IDisposable
 
     public OdooFixture()
     {
-        Temp = Directory.CreateTempSubdirectory("pelvonia-tests-").FullName;
-        Environment.SetEnvironmentVariable("HOME", Path.Combine(Temp, "home"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Temp, "config"));
+        Temp = Directory.CreateTempSubdirectory("pelvonia-odoo-tests-").FullName;
+        Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(Temp, "home")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Temp, "config")).FullName);
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
