@@ -6,16 +6,14 @@ using Xunit;
 
 namespace Pelvonia.Cad.Tests;
 
-/// <summary>One Odoo stand-in for all tests, on a free loopback port; HOME and git config in a temp folder.</summary>
+/// <summary>One Odoo stand-in for all tests, on a free loopback port (HOME and git config: TempUserFolders).</summary>
 public sealed class OdooFixture : IDisposable
 {
     public const string Db = "pelvonia", User = "designer", Password = "designer";
 
     public OdooFixture()
     {
-        Temp = Directory.CreateTempSubdirectory("pelvonia-odoo-tests-").FullName;
-        Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(Temp, "home")).FullName);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Temp, "config")).FullName);
+        Temp = TempUserFolders.NewFolder();
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
