@@ -40,6 +40,8 @@ namespace Pelvonia.Cad.Panel.UI
             {
                 SettingsTabControl.CreateRepoButton.Click += BtnCreateRepo_Click;
             }
+            if (CmbCreateRepoSubcode != null) CmbCreateRepoSubcode.SelectionChanged += CmbCreateRepoSubcode_SelectionChanged;
+            if (TxtCreateRepoName != null) TxtCreateRepoName.TextChanged += TxtCreateRepoName_TextChanged;
 
             // Wire identification block buttons
             if (SettingsTabControl?.SelectBlockFromDrawingButton != null)
