@@ -17,6 +17,16 @@ namespace Teigha.Geometry
 
     public readonly record struct Vector3d(double X, double Y, double Z);
 
+    public readonly record struct Extents3d(Point3d MinPoint, Point3d MaxPoint)
+    {
+        internal static Extents3d Of(Point3d a, Point3d b) =>
+            new(new Point3d(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z)), new Point3d(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z)));
+
+        internal Extents3d Union(Extents3d other) => new(Of(MinPoint, other.MinPoint).MinPoint, Of(MaxPoint, other.MaxPoint).MaxPoint);
+
+        internal Extents3d TransformBy(Matrix3d transform) => new(MinPoint.TransformBy(transform), MaxPoint.TransformBy(transform));
+    }
+
     /// <summary>A transformation; the stand-in knows displacements only.</summary>
     public readonly struct Matrix3d
     {
@@ -95,6 +105,7 @@ namespace Teigha.DatabaseServices
     public abstract class DBObject : IDisposable
     {
         private readonly List<(string App, TypedValue[] Values)> _xdata = new();
+        private Field? _field;
         internal bool Writable = true;
 
         public ObjectId ObjectId { get; private set; }
@@ -102,6 +113,7 @@ namespace Teigha.DatabaseServices
         public ObjectId OwnerId { get; private set; }
         public Database? Database { get; private set; }
         public bool IsErased { get; private set; }
+        public bool HasFields => _field != null;
 
         /// <summary>Setting replaces the XData of each application in the buffer; an application with no values loses its XData.</summary>
         public ResultBuffer? XData
@@ -125,6 +137,14 @@ namespace Teigha.DatabaseServices
         }
 
         public void UpgradeOpen() => Writable = true;
+
+        public ObjectId SetField(Field field)
+        {
+            AssertWrite();
+            _field = field;
+            Database?.Register(field, ObjectId);
+            return field.ObjectId;
+        }
 
         public void Erase()
         {
@@ -243,6 +263,115 @@ namespace Teigha.DatabaseServices
 
     public sealed class RegAppTable : SymbolTable { }
 
+    /// <summary>A field (its code is kept, not evaluated).</summary>
+    public sealed class Field : DBObject
+    {
+        public Field(string value) => Value = value;
+        public string Value { get; }
+    }
+
+    public sealed class Layout : DBObject
+    {
+        public string LayoutName { get; internal set; } = "";
+        public bool ModelType { get; internal init; }
+        public int TabOrder { get; internal init; }
+        public ObjectId BlockTableRecordId { get; internal init; }
+    }
+
+    public readonly struct DBDictionaryEntry
+    {
+        internal DBDictionaryEntry(string key, ObjectId value)
+        {
+            Key = key;
+            Value = value;
+        }
+
+        public string Key { get; }
+        public ObjectId Value { get; }
+    }
+
+    /// <summary>Named objects (enumerates DBDictionaryEntry); here the layout dictionary.</summary>
+    public sealed class DBDictionary : DBObject, IEnumerable
+    {
+        internal readonly Dictionary<string, ObjectId> Entries = new(StringComparer.OrdinalIgnoreCase);
+        public int Count => Entries.Count;
+        public bool Contains(string entryName) => Entries.ContainsKey(entryName);
+        public ObjectId GetAt(string entryName) => Entries.TryGetValue(entryName, out var id) ? id : throw new InvalidOperationException("eKeyNotFound");
+        public IEnumerator GetEnumerator() => Entries.Select(e => new DBDictionaryEntry(e.Key, e.Value)).ToList().GetEnumerator();
+    }
+
+    public delegate void LayoutEventHandler(object sender, LayoutEventArgs e);
+
+    public sealed class LayoutEventArgs : EventArgs
+    {
+        internal LayoutEventArgs(string name, ObjectId id)
+        {
+            Name = name;
+            Id = id;
+        }
+
+        public string Name { get; }
+        public ObjectId Id { get; }
+    }
+
+    /// <summary>The layouts of the active drawing.</summary>
+    public sealed class LayoutManager
+    {
+        private LayoutManager() { }
+
+        public static LayoutManager Current { get; } = new();
+
+        public event LayoutEventHandler? LayoutSwitched;
+
+        public string CurrentLayout
+        {
+            get => ((Layout)Db.CurrentLayoutId.Object!).LayoutName;
+            set
+            {
+                var id = Existing(value);
+                if (id == Db.CurrentLayoutId) return;
+                Db.CurrentLayoutId = id;
+                LayoutSwitched?.Invoke(this, new LayoutEventArgs(((Layout)id.Object!).LayoutName, id));
+            }
+        }
+
+        private static Database Db => Bricscad.ApplicationServices.Application.DocumentManager.MdiActiveDocument?.Database
+            ?? throw new InvalidOperationException("eNoDatabase");
+
+        public bool LayoutExists(string name) => Db.Layouts.Contains(name);
+
+        public ObjectId GetLayoutId(string name) => Db.Layouts.Entries.TryGetValue(name, out var id) ? id : ObjectId.Null;
+
+        /// <summary>A new layout with its own paper space block, last in tab order.</summary>
+        public ObjectId CreateLayout(string newName)
+        {
+            if (LayoutExists(newName)) throw new InvalidOperationException("eDuplicateKey");
+            return Db.AddLayout(newName, false);
+        }
+
+        public void DeleteLayout(string name)
+        {
+            var id = Existing(name);
+            var layout = (Layout)id.Object!;
+            if (layout.ModelType) throw new InvalidOperationException("eInvalidInput");
+            if (id == Db.CurrentLayoutId) CurrentLayout = "Model";
+            layout.BlockTableRecordId.Object!.OnErase();
+            layout.OnErase();
+            Db.Layouts.Entries.Remove(name);
+        }
+
+        public void RenameLayout(string oldName, string newName)
+        {
+            var id = Existing(oldName);
+            if (GetLayoutId(newName) is { IsNull: false } other && other != id) throw new InvalidOperationException("eDuplicateKey");
+            Db.Layouts.Entries.Remove(oldName);
+            Db.Layouts.Entries[newName] = id;
+            ((Layout)id.Object!).LayoutName = newName;
+        }
+
+        private ObjectId Existing(string name) => GetLayoutId(name) is { IsNull: false } id ? id : throw new InvalidOperationException("eKeyNotFound");
+    }
+
     public sealed class TransactionManager
     {
         public Transaction StartTransaction() => new();
@@ -283,24 +412,28 @@ namespace Teigha.DatabaseServices
         private readonly LayerTable _layers = new();
         private long _nextHandle = 0x20;
 
+        /// <summary>Model space and one paper space layout ("Layout1"), layer 0.</summary>
         public Database(bool buildDefaultDrawing, bool noDocument)
         {
-            foreach (var table in new SymbolTable[] { _blocks, _layers, RegApps }) Register(table, ObjectId.Null);
-            _blocks.AddRecord(new BlockTableRecord { Name = BlockTableRecord.ModelSpace, IsLayout = true });
-            _blocks.AddRecord(new BlockTableRecord { Name = BlockTableRecord.PaperSpace, IsLayout = true });
+            foreach (var obj in new DBObject[] { _blocks, _layers, RegApps, Layouts }) Register(obj, ObjectId.Null);
             _layers.AddRecord(new LayerTableRecord { Name = "0" });
             RegApps.AddRecord(new RegAppTableRecord { Name = "ACAD" });
+            CurrentLayoutId = AddLayout("Model", true);
+            AddLayout("Layout1", false);
             Close(0);
         }
 
         public ObjectId BlockTableId => _blocks.ObjectId;
         public ObjectId LayerTableId => _layers.ObjectId;
         public ObjectId RegAppTableId => RegApps.ObjectId;
-        public ObjectId CurrentSpaceId => _blocks[BlockTableRecord.ModelSpace];
+        public ObjectId LayoutDictionaryId => Layouts.ObjectId;
+        public ObjectId CurrentSpaceId => ((Layout)CurrentLayoutId.Object!).BlockTableRecordId;
         public string Filename { get; private set; } = "";
         public TransactionManager TransactionManager { get; } = new();
 
         internal RegAppTable RegApps { get; } = new();
+        internal DBDictionary Layouts { get; } = new();
+        internal ObjectId CurrentLayoutId { get; set; }
         internal IEnumerable<BlockTableRecord> Blocks => _blocks.Records.Where(r => !r.IsErased).Cast<BlockTableRecord>();
 
         public bool TryGetObjectId(Handle handle, out ObjectId id)
@@ -343,6 +476,21 @@ namespace Teigha.DatabaseServices
         }
 
         internal ObjectId BlockId(string name) => _blocks[name];
+
+        /// <summary>Adds a layout and its space block (*Model_Space, else the first free *Paper_Space name).</summary>
+        internal ObjectId AddLayout(string name, bool model)
+        {
+            long first = _nextHandle;
+            string blockName = model ? BlockTableRecord.ModelSpace : BlockTableRecord.PaperSpace;
+            for (int n = 0; _blocks.Has(blockName); n++) blockName = BlockTableRecord.PaperSpace + n;
+            var block = new BlockTableRecord { Name = blockName, IsLayout = true };
+            _blocks.AddRecord(block);
+            var layout = new Layout { LayoutName = name, ModelType = model, TabOrder = Layouts.Count, BlockTableRecordId = block.ObjectId };
+            Register(layout, Layouts.ObjectId);
+            Layouts.Entries[name] = layout.ObjectId;
+            Close(first);
+            return layout.ObjectId;
+        }
 
         internal void EnsureRegApp(string app)
         {

@@ -29,8 +29,17 @@ namespace Teigha.DatabaseServices
         }
 
         public ObjectId BlockId => OwnerId;
+        public abstract Extents3d GeometricExtents { get; }
 
         internal abstract string DxfName { get; }
+
+        public void TransformBy(Matrix3d transform)
+        {
+            AssertWrite();
+            Move(transform);
+        }
+
+        internal abstract void Move(Matrix3d transform);
 
         internal virtual EntityFile Save() => new(GetType().Name, Layer, default,
             XData: XData?.AsArray().Select(tv => new[] { tv.TypeCode.ToString(CultureInfo.InvariantCulture), Convert.ToString(tv.Value, CultureInfo.InvariantCulture) ?? "" }).ToList());
@@ -71,7 +80,15 @@ namespace Teigha.DatabaseServices
 
         public Point3d StartPoint { get; set; }
         public Point3d EndPoint { get; set; }
+        public override Extents3d GeometricExtents => Extents3d.Of(StartPoint, EndPoint);
         internal override string DxfName => "LINE";
+
+        internal override void Move(Matrix3d transform)
+        {
+            StartPoint = StartPoint.TransformBy(transform);
+            EndPoint = EndPoint.TransformBy(transform);
+        }
+
         internal override EntityFile Save() => base.Save() with { P = StartPoint, Q = EndPoint };
     }
 
@@ -92,7 +109,10 @@ namespace Teigha.DatabaseServices
             }
         }
 
+        /// <summary>Each character is taken as 0.6 of the height wide.</summary>
+        public override Extents3d GeometricExtents => Extents3d.Of(Position, new Point3d(Position.X + 0.6 * Height * TextString.Length, Position.Y + Height, Position.Z));
         internal override string DxfName => "TEXT";
+        internal override void Move(Matrix3d transform) => Position = Position.TransformBy(transform);
         internal override EntityFile Save() => base.Save() with { P = Position, Text = TextString, H = Height };
     }
 
@@ -125,7 +145,9 @@ namespace Teigha.DatabaseServices
         public Point3d Location { get; set; }
         public string Contents { get; set; } = "";
         public double TextHeight { get; set; } = 2.5;
+        public override Extents3d GeometricExtents => Extents3d.Of(Location, new Point3d(Location.X, Location.Y - TextHeight, Location.Z));
         internal override string DxfName => "MTEXT";
+        internal override void Move(Matrix3d transform) => Location = Location.TransformBy(transform);
         internal override EntityFile Save() => base.Save() with { P = Location, Text = Contents, H = TextHeight };
     }
 
@@ -144,6 +166,18 @@ namespace Teigha.DatabaseServices
         public AttributeCollection AttributeCollection { get; }
         public Matrix3d BlockTransform => Matrix3d.Displacement(new Vector3d(Position.X, Position.Y, Position.Z));
         internal override string DxfName => "INSERT";
+
+        /// <summary>The block's entities (attribute definitions aside) at this position, and the attribute references.</summary>
+        public override Extents3d GeometricExtents =>
+            ((BlockTableRecord)BlockTableRecord.Object!).Entities.Where(e => e is not AttributeDefinition).Select(e => e.GeometricExtents.TransformBy(BlockTransform))
+                .Concat(AttributeCollection.Live.Select(a => a.GeometricExtents))
+                .DefaultIfEmpty(Extents3d.Of(Position, Position)).Aggregate((all, box) => all.Union(box));
+
+        internal override void Move(Matrix3d transform)
+        {
+            Position = Position.TransformBy(transform);
+            foreach (var a in AttributeCollection.Live) a.Move(transform);
+        }
 
         internal override EntityFile Save() => base.Save() with
         {

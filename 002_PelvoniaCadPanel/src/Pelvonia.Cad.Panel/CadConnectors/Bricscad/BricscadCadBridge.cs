@@ -13,13 +13,16 @@ namespace Pelvonia.Cad.Panel.CadConnectors.Bricscad;
 /// <summary>
 /// BricsCAD implementation of IXDataCadBridge: reads and writes the active drawing through BricsCAD's .NET API.
 /// </summary>
-internal sealed class BricscadCadBridge
+internal sealed class BricscadCadBridge : IXDataCadBridge
 {
     private const int AppNameCode = 1001;
     private const string NoDocument = "No active drawing.";
+    private const double Tolerance = 1e-6;
 
     private Action? _selectionChangedCallback;
+    private Action? _layoutChangedCallback;
     private bool _isDocumentManagerSubscribed;
+    private bool _isLayoutManagerSubscribed;
     private readonly HashSet<Document> _watchedDocuments = new();
 
     /// <summary>Gets the CAD application name.</summary>
@@ -29,12 +32,271 @@ internal sealed class BricscadCadBridge
 
     // ==================== Layout Identification Block Operations ====================
 
+    /// <summary>All attributes of the layout's identification block (a block named in a <c>Block@Tag</c> mapping) and
+    /// which hold fields; both empty when the layout has no such block.</summary>
+    public bool GetLayoutIdentificationBlockAttributes(string layoutName, List<string> blockAttributeMappings, out Dictionary<string, string> attributes, out Dictionary<string, bool> attributeIsField, out string error)
+    {
+        var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var fields = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+        bool ok = Run(out error, (_, tr) =>
+        {
+            var (block, _) = IdentificationBlock(tr, layoutName, blockAttributeMappings);
+            foreach (var attribute in block == null ? Enumerable.Empty<AttributeReference>() : Attributes(tr, block))
+            {
+                values[attribute.Tag] = attribute.TextString;
+                fields[attribute.Tag] = attribute.HasFields;
+            }
+        });
+        attributes = values;
+        attributeIsField = fields;
+        return ok;
+    }
+
+    /// <summary>Writes the given values into the identification block's attributes; attributes holding fields keep them.</summary>
+    public bool SetLayoutIdentificationBlockAttributes(string layoutName, List<string> blockAttributeMappings, Dictionary<string, string> attributes, out string error) =>
+        Run(out error, (_, tr) =>
+        {
+            var (block, _) = IdentificationBlock(tr, layoutName, blockAttributeMappings);
+            if (block == null) throw new InvalidOperationException($"Layout '{layoutName}' has no identification block.");
+            foreach (var attribute in Attributes(tr, block))
+            {
+                if (!attribute.HasFields && attributes.TryGetValue(attribute.Tag, out var text)) SetText(attribute, text);
+            }
+        });
+
     public bool GetBlockDefinitionAttributes(string blockName, out List<string> attributeTags, out string error)
     {
         var tags = new List<string>();
         bool ok = Run(out error, (doc, tr) =>
             tags.AddRange(Entities(tr, BlockDefinition(tr, doc.Database, blockName)).OfType<AttributeDefinition>().Select(a => a.Tag)));
         attributeTags = tags;
+        return ok;
+    }
+
+    // ==================== Layout Operations ====================
+
+    /// <summary>The drawing's layouts in tab order, model space first.</summary>
+    public List<CadLayoutInfo> GetAllLayouts(out string error)
+    {
+        var layouts = new List<Layout>();
+        Run(out error, (doc, tr) =>
+        {
+            foreach (DBDictionaryEntry entry in (DBDictionary)tr.GetObject(doc.Database.LayoutDictionaryId, OpenMode.ForRead))
+                layouts.Add((Layout)tr.GetObject(entry.Value, OpenMode.ForRead));
+        });
+        return layouts.OrderBy(l => l.TabOrder)
+            .Select(l => new CadLayoutInfo { Name = l.LayoutName, IsModelSpace = l.ModelType, HandleHex = l.Handle.ToString() })
+            .ToList();
+    }
+
+    public bool ActivateLayout(string layoutName, out string error) =>
+        Run(out error, (_, _) => LayoutManager.Current.CurrentLayout = ExistingLayout(layoutName));
+
+    public bool GetCurrentActiveLayout(out string layoutName, out string error)
+    {
+        string name = "";
+        bool ok = Run(out error, (_, _) => name = LayoutManager.Current.CurrentLayout);
+        layoutName = name;
+        return ok;
+    }
+
+    public bool CreateLayout(string layoutName, out string error) =>
+        Run(out error, (_, _) =>
+        {
+            string name = (layoutName ?? "").Trim();
+            if (name.Length == 0) throw new InvalidOperationException("Layout name is empty.");
+            if (LayoutManager.Current.LayoutExists(name)) throw new InvalidOperationException($"A layout named '{name}' already exists.");
+            LayoutManager.Current.CreateLayout(name);
+        });
+
+    public bool DeleteLayout(string layoutName, out string error) =>
+        Run(out error, (_, tr) =>
+        {
+            var layout = (Layout)tr.GetObject(LayoutManager.Current.GetLayoutId(ExistingLayout(layoutName)), OpenMode.ForRead);
+            if (layout.ModelType) throw new InvalidOperationException("The Model layout cannot be deleted.");
+            LayoutManager.Current.DeleteLayout(layout.LayoutName);
+        });
+
+    /// <summary>The value of the mapped attribute of the layout's identification block ("" when it has none).</summary>
+    public bool GetLayoutComponentName(string layoutName, List<string> blockAttributeMappings, out string componentName, out string error)
+    {
+        string name = "";
+        bool ok = Run(out error, (_, tr) =>
+        {
+            var (block, tag) = IdentificationBlock(tr, layoutName, blockAttributeMappings);
+            if (block != null)
+                name = Attributes(tr, block).FirstOrDefault(a => string.Equals(a.Tag, tag, StringComparison.OrdinalIgnoreCase))?.TextString.Trim() ?? "";
+        });
+        componentName = name;
+        return ok;
+    }
+
+    /// <summary>The components named by the layout's link blocks (top first): plain names or <c>#NAME text</c>,
+    /// quantity (1 when not a number) and unit ("pcs" when empty); blocks without a name are left out.</summary>
+    public bool GetLayoutTargetComponents(string layoutName, List<TargetComponentBlockMapping> mappings, out List<TargetComponentInfo> targets, out string error)
+    {
+        var list = new List<TargetComponentInfo>();
+        bool ok = Run(out error, (_, tr) =>
+        {
+            foreach (var block in LinkBlocks(tr, layoutName, mappings))
+            {
+                var mapping = MappingOf(mappings, block);
+                var byTag = AttributesByTag(tr, block);
+                string Text(string tag) => byTag.TryGetValue(tag, out var a) ? a.TextString.Trim() : "";
+                string name = ComponentNameOf(Text(mapping.NameAttributeTag));
+                if (name.Length == 0) continue;
+                list.Add(new TargetComponentInfo
+                {
+                    ComponentName = name,
+                    Quantity = int.TryParse(Text(mapping.QuantityAttributeTag), NumberStyles.Integer, CultureInfo.InvariantCulture, out int quantity) ? quantity : 1,
+                    Unit = Text(mapping.UnitAttributeTag) is { Length: > 0 } unit ? unit : "pcs"
+                });
+            }
+        });
+        targets = list;
+        return ok;
+    }
+
+    /// <summary>Writes the targets into the layout's link blocks, top first; a name already shown (e.g. as
+    /// <c>#NAME text</c>) keeps its text, and link blocks left over are emptied.</summary>
+    public bool SetLayoutTargetComponents(string layoutName, List<TargetComponentBlockMapping> mappings, List<TargetComponentInfo> targets, out string error) =>
+        Run(out error, (_, tr) =>
+        {
+            var blocks = LinkBlocks(tr, layoutName, mappings);
+            if (targets.Count > blocks.Count)
+                throw new InvalidOperationException($"Layout '{layoutName}' has {blocks.Count} link block(s) for {targets.Count} target component(s).");
+            for (int i = 0; i < blocks.Count; i++)
+            {
+                var mapping = MappingOf(mappings, blocks[i]);
+                var byTag = AttributesByTag(tr, blocks[i]);
+                var target = i < targets.Count ? targets[i] : null;
+                if (byTag.TryGetValue(mapping.NameAttributeTag, out var name))
+                {
+                    bool shown = target != null && string.Equals(ComponentNameOf(name.TextString), target.ComponentName, StringComparison.OrdinalIgnoreCase);
+                    SetText(name, shown ? name.TextString : target?.ComponentName ?? "");
+                }
+                if (byTag.TryGetValue(mapping.QuantityAttributeTag, out var quantity)) SetText(quantity, target?.Quantity.ToString(CultureInfo.InvariantCulture) ?? "");
+                if (byTag.TryGetValue(mapping.UnitAttributeTag, out var unit)) SetText(unit, target?.Unit ?? "");
+            }
+        });
+
+    /// <summary>The layout's link blocks (top first): handle, Y position and attributes, with the attribute tags in order.</summary>
+    public bool GetLayoutLinkBlocks(string layoutName, List<TargetComponentBlockMapping> linkBlockMappings, out List<LinkBlockRow> linkBlocks, out List<string> attributeTags, out string error)
+    {
+        var rows = new List<LinkBlockRow>();
+        var tags = new List<string>();
+        bool ok = Run(out error, (_, tr) =>
+        {
+            foreach (var block in LinkBlocks(tr, layoutName, linkBlockMappings))
+            {
+                var row = new LinkBlockRow { BlockHandle = block.Handle.ToString(), YPosition = block.Position.Y };
+                foreach (var attribute in Attributes(tr, block))
+                {
+                    row.Attributes[attribute.Tag] = attribute.TextString;
+                    if (!tags.Contains(attribute.Tag, StringComparer.OrdinalIgnoreCase)) tags.Add(attribute.Tag);
+                }
+                rows.Add(row);
+            }
+        });
+        linkBlocks = rows;
+        attributeTags = tags;
+        return ok;
+    }
+
+    /// <summary>Writes each row's attribute values into its link block on the layout.</summary>
+    public bool SetLayoutLinkBlocks(string layoutName, List<TargetComponentBlockMapping> linkBlockMappings, List<LinkBlockRow> linkBlocks, out string error) =>
+        Run(out error, (_, tr) =>
+        {
+            var blocks = LinkBlocks(tr, layoutName, linkBlockMappings);
+            foreach (var row in linkBlocks)
+            {
+                foreach (var attribute in Attributes(tr, LinkBlock(blocks, row.BlockHandle, layoutName)))
+                {
+                    if (row.Attributes.TryGetValue(attribute.Tag, out var text)) SetText(attribute, text);
+                }
+            }
+        });
+
+    /// <summary>Copies the block reference (with its attribute values) <paramref name="yOffset"/> higher.</summary>
+    public bool CopyBlockReferenceWithYOffset(string blockHandle, double yOffset, out string newBlockHandle, out string error)
+    {
+        string handle = "";
+        bool ok = Run(out error, (doc, tr) =>
+        {
+            var source = OpenEntity(tr, doc.Database, blockHandle, OpenMode.ForRead) as BlockReference
+                ?? throw new InvalidOperationException($"Entity {blockHandle} is not a block reference.");
+            handle = CopyBlock(tr, source, yOffset, true).Handle.ToString();
+        });
+        newBlockHandle = handle;
+        return ok;
+    }
+
+    /// <summary>The smallest bounding-box height among the layout's link blocks.</summary>
+    public bool GetLinkBlockMinBBoxHeight(string layoutName, List<TargetComponentBlockMapping> linkBlockMappings, out double minHeight, out string error)
+    {
+        double height = 0;
+        bool ok = Run(out error, (_, tr) =>
+        {
+            var blocks = LinkBlocks(tr, layoutName, linkBlockMappings);
+            if (blocks.Count == 0) throw new InvalidOperationException($"Layout '{layoutName}' has no link blocks.");
+            height = blocks.Min(Height);
+        });
+        minHeight = height;
+        return ok;
+    }
+
+    /// <summary>Erases the link block and moves the link blocks above it down by <paramref name="moveDownOffset"/>.</summary>
+    public bool DeleteBlockAndMoveAboveDown(string blockHandle, string layoutName, List<TargetComponentBlockMapping> linkBlockMappings, double moveDownOffset, out string error) =>
+        Run(out error, (_, tr) =>
+        {
+            var blocks = LinkBlocks(tr, layoutName, linkBlockMappings);
+            var block = LinkBlock(blocks, blockHandle, layoutName);
+            block.UpgradeOpen();
+            block.Erase();
+            MoveAbove(blocks, block.Position.Y, -moveDownOffset);
+        });
+
+    /// <summary>Moves the link blocks above the given one up by <paramref name="moveUpOffset"/> and puts an empty copy of it in the gap.</summary>
+    public bool InsertBlockAndMoveAboveUp(string blockHandle, string layoutName, List<TargetComponentBlockMapping> linkBlockMappings, double moveUpOffset, out string newBlockHandle, out string error)
+    {
+        string handle = "";
+        bool ok = Run(out error, (_, tr) =>
+        {
+            var blocks = LinkBlocks(tr, layoutName, linkBlockMappings);
+            var block = LinkBlock(blocks, blockHandle, layoutName);
+            MoveAbove(blocks, block.Position.Y, moveUpOffset);
+            handle = CopyBlock(tr, block, moveUpOffset, false).Handle.ToString();
+        });
+        newBlockHandle = handle;
+        return ok;
+    }
+
+    /// <summary>Stacks the link blocks without gaps in their present order, right-aligned on the lowest one's bottom right corner.</summary>
+    public bool AlignLinkBlocksFromBottomRight(string layoutName, List<TargetComponentBlockMapping> linkBlockMappings, out string error) =>
+        Run(out error, (_, tr) => Stack(LinkBlocks(tr, layoutName, linkBlockMappings).OrderBy(b => b.Position.Y).ToList()));
+
+    /// <summary>Stacks the link blocks like <see cref="AlignLinkBlocksFromBottomRight"/>, the first handle at the bottom;
+    /// blocks not listed go on top in their present order.</summary>
+    public bool AlignLinkBlocksByHandles(string layoutName, List<TargetComponentBlockMapping> linkBlockMappings, List<string> orderedBlockHandles, out string error) =>
+        Run(out error, (_, tr) =>
+        {
+            int Rank(BlockReference b) =>
+                orderedBlockHandles.FindIndex(h => string.Equals(h, b.Handle.ToString(), StringComparison.OrdinalIgnoreCase)) is int i and >= 0 ? i : int.MaxValue;
+            Stack(LinkBlocks(tr, layoutName, linkBlockMappings).OrderBy(Rank).ThenBy(b => b.Position.Y).ToList());
+        });
+
+    /// <summary>Where the next link block of the current layout's stack goes: on top of the highest one.</summary>
+    public bool GetLinkBlockStackInsertionPoint(List<TargetComponentBlockMapping> linkBlockMappings, out Point3D insertionPoint, out string error)
+    {
+        var point = new Point3D(0, 0, 0);
+        bool ok = Run(out error, (_, tr) =>
+        {
+            string layoutName = LayoutManager.Current.CurrentLayout;
+            var top = LinkBlocks(tr, layoutName, linkBlockMappings).FirstOrDefault()
+                ?? throw new InvalidOperationException($"Layout '{layoutName}' has no link blocks.");
+            point = new Point3D(top.Position.X, top.Position.Y + Height(top), top.Position.Z);
+        });
+        insertionPoint = point;
         return ok;
     }
 
@@ -75,12 +337,24 @@ internal sealed class BricscadCadBridge
         string from = oldName, to = newName;
         return Run(out error, (doc, tr) =>
         {
+            if (target == RenameTarget.Layout)
+            {
+                var layouts = LayoutManager.Current;
+                if (!layouts.LayoutExists(from)) throw new InvalidOperationException($"No layout named '{from}' exists.");
+                if (layouts.LayoutExists(to)) throw new InvalidOperationException($"A layout named '{to}' already exists.");
+                layouts.RenameLayout(from, to);
+                return;
+            }
+
             var table = (SymbolTable)tr.GetObject(target == RenameTarget.Block ? doc.Database.BlockTableId : doc.Database.LayerTableId, OpenMode.ForRead);
             if (!table.Has(from)) throw new InvalidOperationException($"No {targetName} named '{from}' exists.");
             if (table.Has(to)) throw new InvalidOperationException($"A {targetName} named '{to}' already exists.");
             ((SymbolTableRecord)tr.GetObject(table[from], OpenMode.ForWrite)).Name = to;
         });
     }
+
+    public bool RenameLayout(string oldName, string newName, out string error) =>
+        RenameDbObject(RenameTarget.Layout, oldName, newName, out error);
 
     public bool RenameBlock(string oldName, string newName, out string error) =>
         RenameDbObject(RenameTarget.Block, oldName, newName, out error);
@@ -149,9 +423,19 @@ internal sealed class BricscadCadBridge
             {
                 WatchDocument(e.Document);
                 _selectionChangedCallback?.Invoke();
+                _layoutChangedCallback?.Invoke();
             };
         }
         if (documents.MdiActiveDocument != null) WatchDocument(documents.MdiActiveDocument);
+    }
+
+    /// <summary>Calls back when another layout becomes current.</summary>
+    public void SubscribeToLayoutChanges(Action callback)
+    {
+        _layoutChangedCallback = callback;
+        if (_isLayoutManagerSubscribed) return;
+        _isLayoutManagerSubscribed = true;
+        LayoutManager.Current.LayoutSwitched += (_, _) => _layoutChangedCallback?.Invoke();
     }
 
     private void WatchDocument(Document doc)
@@ -408,6 +692,104 @@ internal sealed class BricscadCadBridge
 
     private static BlockTableRecord CurrentSpace(Transaction tr, Database db) =>
         (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
+
+    private static string ExistingLayout(string layoutName) =>
+        LayoutManager.Current.LayoutExists(layoutName ?? "") ? layoutName! : throw new InvalidOperationException($"Layout '{layoutName}' not found.");
+
+    private static BlockTableRecord LayoutBlock(Transaction tr, string layoutName)
+    {
+        var layout = (Layout)tr.GetObject(LayoutManager.Current.GetLayoutId(ExistingLayout(layoutName)), OpenMode.ForRead);
+        return (BlockTableRecord)tr.GetObject(layout.BlockTableRecordId, OpenMode.ForRead);
+    }
+
+    /// <summary>The first block reference on the layout named in a <c>Block@Tag</c> mapping, with the mapped tag.</summary>
+    private static (BlockReference? Block, string Tag) IdentificationBlock(Transaction tr, string layoutName, List<string> blockAttributeMappings)
+    {
+        var mappings = blockAttributeMappings.Select(BlockAttributeMapping.Parse).OfType<BlockAttributeMapping>().ToList();
+        foreach (var block in Entities(tr, LayoutBlock(tr, layoutName)).OfType<BlockReference>())
+        {
+            var mapping = mappings.FirstOrDefault(m => string.Equals(m.BlockName, block.Name, StringComparison.OrdinalIgnoreCase));
+            if (mapping != null) return (block, mapping.AttributeTag);
+        }
+        return (null, "");
+    }
+
+    /// <summary>The layout's references to the mapped link blocks, top first.</summary>
+    private static List<BlockReference> LinkBlocks(Transaction tr, string layoutName, List<TargetComponentBlockMapping> mappings) =>
+        Entities(tr, LayoutBlock(tr, layoutName)).OfType<BlockReference>()
+            .Where(b => mappings.Any(m => string.Equals(m.BlockName, b.Name, StringComparison.OrdinalIgnoreCase)))
+            .OrderByDescending(b => b.Position.Y)
+            .ToList();
+
+    private static BlockReference LinkBlock(List<BlockReference> blocks, string blockHandle, string layoutName) =>
+        blocks.FirstOrDefault(b => string.Equals(b.Handle.ToString(), blockHandle, StringComparison.OrdinalIgnoreCase))
+            ?? throw new InvalidOperationException($"Link block {blockHandle} is not on layout '{layoutName}'.");
+
+    private static TargetComponentBlockMapping MappingOf(List<TargetComponentBlockMapping> mappings, BlockReference block) =>
+        mappings.First(m => string.Equals(m.BlockName, block.Name, StringComparison.OrdinalIgnoreCase));
+
+    private static IEnumerable<AttributeReference> Attributes(Transaction tr, BlockReference block) =>
+        block.AttributeCollection.Cast<ObjectId>().Select(id => (AttributeReference)tr.GetObject(id, OpenMode.ForRead));
+
+    private static Dictionary<string, AttributeReference> AttributesByTag(Transaction tr, BlockReference block) =>
+        Attributes(tr, block).GroupBy(a => a.Tag, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+
+    private static void SetText(AttributeReference attribute, string? text)
+    {
+        if (attribute.TextString == (text ?? "")) return;
+        attribute.UpgradeOpen();
+        attribute.TextString = text ?? "";
+    }
+
+    /// <summary>A plain name, or the word after '#' in <c>#NAME text</c>.</summary>
+    private static string ComponentNameOf(string? text)
+    {
+        string trimmed = (text ?? "").Trim();
+        if (!trimmed.StartsWith('#')) return trimmed;
+        int space = trimmed.IndexOf(' ');
+        return space < 0 ? trimmed[1..] : trimmed[1..space];
+    }
+
+    private static double Height(Entity entity)
+    {
+        var box = entity.GeometricExtents;
+        return box.MaxPoint.Y - box.MinPoint.Y;
+    }
+
+    private static void Move(Entity entity, double dx, double dy)
+    {
+        entity.UpgradeOpen();
+        entity.TransformBy(Matrix3d.Displacement(new Vector3d(dx, dy, 0)));
+    }
+
+    private static void MoveAbove(IEnumerable<BlockReference> blocks, double y, double dy)
+    {
+        foreach (var block in blocks.Where(b => !b.IsErased && b.Position.Y > y + Tolerance)) Move(block, 0, dy);
+    }
+
+    /// <summary>Stacks the blocks upward without gaps, the first at the bottom, their right edges on the lowest block's bottom right corner.</summary>
+    private static void Stack(List<BlockReference> bottomFirst)
+    {
+        if (bottomFirst.Count == 0) return;
+        var lowest = bottomFirst.Select(b => b.GeometricExtents).MinBy(box => box.MinPoint.Y);
+        double right = lowest.MaxPoint.X, bottom = lowest.MinPoint.Y;
+        foreach (var block in bottomFirst)
+        {
+            var box = block.GeometricExtents;
+            Move(block, right - box.MaxPoint.X, bottom - box.MinPoint.Y);
+            bottom += box.MaxPoint.Y - box.MinPoint.Y;
+        }
+    }
+
+    /// <summary>A reference to the same block in the same space, <paramref name="dy"/> higher, with the source's attribute values or empty ones.</summary>
+    private static BlockReference CopyBlock(Transaction tr, BlockReference source, double dy, bool keepValues)
+    {
+        var values = keepValues ? AttributesByTag(tr, source).ToDictionary(a => a.Key, a => a.Value.TextString, StringComparer.OrdinalIgnoreCase) : new Dictionary<string, string>();
+        var copy = AppendInsert(tr, (BlockTableRecord)tr.GetObject(source.OwnerId, OpenMode.ForWrite), source.BlockTableRecord,
+            new Point3d(source.Position.X, source.Position.Y + dy, source.Position.Z), values);
+        copy.Layer = source.Layer;
+        return copy;
+    }
 
     private static void RegisterApplication(Transaction tr, Database db, string appName)
     {
