@@ -1,3 +1,4 @@
+using Pelvonia.Cad.Panel.CadConnectors.Bricscad;
 using Pelvonia.Cad.Panel.UI;
 using Xunit;
 
@@ -60,5 +61,15 @@ public class SettingsTests
 
         PelvoniaCadSettingsStore.ClearCredentials();
         Assert.Null(PelvoniaCadSettingsStore.GetEncryptedPassword(7));
+    }
+
+    [Fact]
+    public void Shutdown_saves_the_closed_palette_so_a_reload_does_not_reopen_it()
+    {
+        PelvoniaCadSettingsStore.SetPaletteWasOpen(true);
+
+        new BricscadCadApp().Terminate();
+
+        Assert.False(PelvoniaCadSettingsStore.GetPaletteWasOpen());
     }
 }
