@@ -194,7 +194,11 @@ public sealed class OdooServer : IDisposable
                 var fields = (kw?["fields"] as JsonArray)?.Select(f => (string)f!).ToList();
                 var limit = (int?)kw?["limit"] ?? int.MaxValue;
                 var domain = pos.Count > 0 ? pos[0]!.AsArray() : new JsonArray();
-                return new JsonArray(records.Where(r => domain.All(leaf => Matches(r, leaf!.AsArray()))).Take(limit)
+                // Like Odoo, archived records stay out unless the domain names "active" or the context says active_test false.
+                var activeTest = ((bool?)kw?["context"]?["active_test"] ?? true)
+                    && !domain.Any(leaf => (string?)leaf![0] == "active");
+                return new JsonArray(records.Where(r => !activeTest || (bool?)r["active"] != false)
+                    .Where(r => domain.All(leaf => Matches(r, leaf!.AsArray()))).Take(limit)
                     .Select(r => (JsonNode)Read(r, fields ?? r.Select(kv => kv.Key).ToList())).ToArray());
             case "create":
                 return Create(model, pos[0]!.AsObject())["id"]!.DeepClone();

@@ -41,8 +41,9 @@ public class BricscadBridgeLayoutTests
     public void Layouts_are_listed_created_renamed_activated_and_deleted()
     {
         StandInDrawing.New();
-        int switches = 0;
+        int switches = 0, layoutsTabSwitches = 0; // the panel and the Layouts tab both listen
         _bridge.SubscribeToLayoutChanges(() => switches++);
+        _bridge.SubscribeToLayoutChanges(() => layoutsTabSwitches++);
 
         var layouts = _bridge.GetAllLayouts(out _);
         Assert.Equal(new[] { ("Model", true), (Sheet, false) }, layouts.Select(l => (l.Name, l.IsModelSpace)));
@@ -57,7 +58,7 @@ public class BricscadBridgeLayoutTests
 
         Assert.True(_bridge.ActivateLayout("S2", out _));
         Assert.True(_bridge.GetCurrentActiveLayout(out var current, out _));
-        Assert.Equal(("S2", 1), (current, switches));
+        Assert.Equal(("S2", 1, 1), (current, switches, layoutsTabSwitches));
         Assert.False(_bridge.ActivateLayout("S3", out error));
         Assert.Equal("Layout 'S3' not found.", error);
 

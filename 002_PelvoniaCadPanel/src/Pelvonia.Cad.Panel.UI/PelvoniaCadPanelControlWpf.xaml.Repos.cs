@@ -99,6 +99,7 @@ namespace Pelvonia.Cad.Panel.UI
 			{
 				repoComboBox.IsEnabled = false;
 				repoComboBox.ItemsSource = null;
+				repoComboBox.Items.Clear();
 				repoComboBox.SelectedItem = null;
 			}
 
@@ -107,6 +108,7 @@ namespace Pelvonia.Cad.Panel.UI
 			{
 				libraryRepoCombo.IsEnabled = false;
 				libraryRepoCombo.ItemsSource = null;
+				libraryRepoCombo.Items.Clear();
 				libraryRepoCombo.SelectedItem = null;
 			}
 			if (TbLibraryRepoPlaceholder != null)

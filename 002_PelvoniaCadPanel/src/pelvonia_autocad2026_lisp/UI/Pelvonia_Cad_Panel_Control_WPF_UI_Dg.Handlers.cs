@@ -436,7 +436,7 @@ namespace Pelvonia.Cad.Panel.UI
                 return;
             }
 
-            var entityType = item.EntityType ?? "";
+            var entityType = item.ObjectType ?? "";
 
             bool ok = false;
             string err = null;
@@ -631,11 +631,11 @@ namespace Pelvonia.Cad.Panel.UI
             {
                 foreach (var item in list)
                 {
-                    if (item.EntityType == "Block" && !string.IsNullOrEmpty(item.BlockName))
+                    if (item.ObjectType == "Block" && !string.IsNullOrEmpty(item.BlockName))
                     {
                         if (_xdataCad.GetBlockTargetComponents(item.BlockName, "pelvonia.cad", out var tc, out var err)) item.TargetComponents = tc;
                     }
-                    else if (item.EntityType == "Layout" && !string.IsNullOrEmpty(item.LayoutName))
+                    else if (item.ObjectType == "Layout" && !string.IsNullOrEmpty(item.LayoutName))
                     {
                         if (mappings.Count > 0 && _xdataCad.GetLayoutTargetComponents(item.LayoutName, mappings, out var tc, out var err)) item.TargetComponents = tc;
                     }

@@ -432,7 +432,7 @@ internal sealed class BricscadCadBridge : IXDataCadBridge
     /// <summary>Calls back when another layout becomes current.</summary>
     public void SubscribeToLayoutChanges(Action callback)
     {
-        _layoutChangedCallback = callback;
+        _layoutChangedCallback += callback;
         if (_isLayoutManagerSubscribed) return;
         _isLayoutManagerSubscribed = true;
         LayoutManager.Current.LayoutSwitched += (_, _) => _layoutChangedCallback?.Invoke();

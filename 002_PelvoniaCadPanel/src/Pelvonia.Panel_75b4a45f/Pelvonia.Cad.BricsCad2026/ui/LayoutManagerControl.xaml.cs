@@ -361,8 +361,8 @@ namespace Pelvonia.Cad.Panel.UI
             
             if (_layouts.Count > 0)
             {
-                _currentLayoutIndex = 0;
-                CmbLayouts.SelectedIndex = 0;
+                _currentLayoutIndex = Math.Max(0, CurrentLayoutIndex());
+                CmbLayouts.SelectedIndex = _currentLayoutIndex;
             }
 
             UpdateNavigationButtons();
@@ -390,6 +390,7 @@ namespace Pelvonia.Cad.Panel.UI
             var settings = PelvoniaConfParser.LoadPelvoniaConf(PelvoniaCadSettingsStore.GetCurrentRepositoryPath(), false);
             _componentNameBlockMappings = settings.ComponentNameBlockMappings;
             _linkBlockMappings = settings.TargetComponentMappings;
+            _currentLayoutIndex = CurrentLayoutIndex();
 
             if (_layouts.Count > 0)
             {
@@ -410,6 +411,12 @@ namespace Pelvonia.Cad.Panel.UI
 
             UpdateNavigationButtons();
         }
+
+        /// <summary>Index of the drawing's current layout in the list, or -1.</summary>
+        private int CurrentLayoutIndex() =>
+            _xdataCad != null && _xdataCad.GetCurrentActiveLayout(out var name, out _)
+                ? _layouts.FindIndex(l => string.Equals(l.Name, name, StringComparison.OrdinalIgnoreCase))
+                : -1;
 
         private void CmbLayouts_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {

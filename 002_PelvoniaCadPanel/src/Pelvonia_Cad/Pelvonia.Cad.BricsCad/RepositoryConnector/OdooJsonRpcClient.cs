@@ -395,7 +395,8 @@ namespace SyroMex
             var kwargs = new JsonObject
             {
                 ["fields"] = fieldsArray,
-                ["limit"] = 10000
+                ["limit"] = 10000,
+                ["context"] = new JsonObject { ["active_test"] = false } // archived components too
             };
 
             // Build arguments array for execute_kw
@@ -667,7 +668,8 @@ namespace SyroMex
                     "create_date",
                     "file_attachment"
                 },
-                ["limit"] = 200000 // Large limit to get all files
+                ["limit"] = 200000, // Large limit to get all files
+                ["context"] = new JsonObject { ["active_test"] = activeOnly } // Odoo hides archived records unless told
             };
 
             // Build args for execute_kw
@@ -1163,7 +1165,8 @@ namespace SyroMex
             var kwargs = new JsonObject
             {
                 ["fields"] = fieldsArray,
-                ["limit"] = 10000 // Large limit to get all subcodes
+                ["limit"] = 10000, // Large limit to get all subcodes
+                ["context"] = new JsonObject { ["active_test"] = activeOnly } // Odoo hides archived records unless told
             };
 
             // Build arguments array for execute_kw
@@ -1227,7 +1230,8 @@ namespace SyroMex
                     "repository_full_name",
                     "subcode_id"
                 },
-                ["limit"] = 10000 // Large limit to get all repositories
+                ["limit"] = 10000, // Large limit to get all repositories
+                ["context"] = new JsonObject { ["active_test"] = activeOnly } // Odoo hides archived records unless told
             };
 
             // Build arguments array for execute_kw

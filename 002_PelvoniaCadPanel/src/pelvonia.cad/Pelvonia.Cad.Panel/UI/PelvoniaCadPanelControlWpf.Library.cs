@@ -541,7 +541,7 @@ namespace Pelvonia.Cad.Panel.UI
         {
             string commitMessage = TxtCommitMessage?.Text?.Trim() ?? "";
 
-            if (string.IsNullOrWhiteSpace(commitMessage))
+            if (_isCommitMessagePlaceholder || string.IsNullOrWhiteSpace(commitMessage))
             {
                 System.Windows.MessageBox.Show(
                     "Enter commit message before commit",

@@ -33,7 +33,7 @@ namespace Pelvonia.Cad.Panel.UI
                 return;
 
             if (!string.IsNullOrEmpty(item.LayoutName) &&
-                string.Equals(item.EntityType, "Layout", StringComparison.OrdinalIgnoreCase))
+                string.Equals(item.ObjectType, "Layout", StringComparison.OrdinalIgnoreCase))
             {
                 if (!_xdataCad.ActivateLayout(item.LayoutName, out string? actErr))
                     AppendComponentListStatus("Activate layout failed: " + actErr, true);

@@ -90,7 +90,7 @@ namespace Pelvonia.Cad.Panel.UI
                 // Clear the tree and stop watcher
                 if (TreeRepoExplorer != null)
                 {
-                    TreeRepoExplorer.RootPath = null;
+                    TreeRepoExplorer.LoadTree(null);
                 }
 
                 // Stop watcher when no valid repo
@@ -124,7 +124,7 @@ namespace Pelvonia.Cad.Panel.UI
             var localRepoPath = GetLocalRepoPathForRepoExplorer();
             if (string.IsNullOrWhiteSpace(localRepoPath) || !System.IO.Directory.Exists(localRepoPath))
             {
-                TreeRepoExplorer.RootPath = null;
+                TreeRepoExplorer.LoadTree(null);
                 return;
             }
 
@@ -134,7 +134,7 @@ namespace Pelvonia.Cad.Panel.UI
             }
             catch (Exception)
             {
-                TreeRepoExplorer.RootPath = null;
+                TreeRepoExplorer.LoadTree(null);
             }
         }
 
@@ -161,6 +161,8 @@ namespace Pelvonia.Cad.Panel.UI
                     InsertLinkBlockForComponent(item);
                 }
             }
+            else if (clickedContent == "Insert" && button.Tag is LibraryFileItem insertItem)
+                _ = RunSafeAsync(() => InsertLibraryComponentAsync(insertItem.Component));
         }
 
         private void InsertLinkBlockForComponent(LibraryFileItem item)
