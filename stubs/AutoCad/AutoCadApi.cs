@@ -46,7 +46,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 namespace Autodesk.AutoCAD.Windows
 {
     [Flags]
-    public enum DockSides { None = 0, Left = 1, Right = 2, Top = 4, Bottom = 8 }
+    public enum DockSides { Left = 1, Right = 2 }
 
     [Flags]
     public enum PaletteSetStyles { ShowPropertiesMenu = 1, ShowAutoHideButton = 2, ShowCloseButton = 4 }
@@ -58,12 +58,8 @@ namespace Autodesk.AutoCAD.Windows
 
         public PaletteSet(string name, Guid id)
         {
-            Name = name;
-            Id = id;
         }
 
-        public string Name { get; }
-        public Guid Id { get; }
         public PaletteSetStyles Style { get; set; }
         public Size Size { get; set; }
         public Size MinimumSize { get; set; }
