@@ -107,6 +107,7 @@ namespace Teigha.DatabaseServices
         private readonly List<(string App, TypedValue[] Values)> _xdata = new();
         private Field? _field;
         internal bool Writable = true;
+        internal bool Closed;
 
         public ObjectId ObjectId { get; private set; }
         public Handle Handle { get; private set; }
@@ -272,9 +273,13 @@ namespace Teigha.DatabaseServices
 
     public sealed class Layout : DBObject
     {
+        private readonly int _tabOrder;
+
         public string LayoutName { get; internal set; } = "";
         public bool ModelType { get; internal init; }
-        public int TabOrder { get; internal init; }
+
+        /// <summary>Read only while open: once its transaction has ended, the layout is closed.</summary>
+        public int TabOrder { get => Closed ? throw new InvalidOperationException("eNotOpenForRead") : _tabOrder; internal init => _tabOrder = value; }
         public ObjectId BlockTableRecordId { get; internal init; }
     }
 
@@ -387,6 +392,7 @@ namespace Teigha.DatabaseServices
             var obj = id.Object ?? throw new InvalidOperationException("eNullObjectId");
             if (obj.IsErased) throw new InvalidOperationException("eWasErased");
             if (_opened.Add(obj)) obj.Writable = false;
+            obj.Closed = false;
             if (mode == OpenMode.ForWrite) obj.Writable = true;
             return obj;
         }
@@ -400,7 +406,7 @@ namespace Teigha.DatabaseServices
 
         public void Dispose()
         {
-            foreach (var obj in _opened) obj.Writable = false;
+            foreach (var obj in _opened) (obj.Writable, obj.Closed) = (false, true);
         }
     }
 

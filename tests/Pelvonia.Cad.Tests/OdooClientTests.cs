@@ -86,6 +86,7 @@ public sealed class OdooClientTests(OdooFixture f)
         Assert.Equal((true, "door-900.dwg", "/doors"), (hit.Exists, hit.FileName, hit.FilePath));
         Assert.False((await C.CheckComponentNameAsync(Db, f.Uid, Pw, 2, "DOOR-800")).Exists);
         Assert.False((await C.CheckComponentNameAsync(Db, f.Uid, Pw, 2, "WINDOW-1")).Exists);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => C.CheckComponentNameAsync(Db, f.Uid, "wrong", 2, "DOOR-900"));
     }
 
     [Fact]

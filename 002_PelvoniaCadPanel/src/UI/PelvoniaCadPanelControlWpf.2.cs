@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -230,6 +231,10 @@ namespace Pelvonia.Cad.Panel.UI
                     }
                     else
                         repoRel = path.Trim();
+
+                    // Names with spaces or special characters come quoted, C-style
+                    if (repoRel.Length > 1 && repoRel[0] == '"' && repoRel[^1] == '"')
+                        repoRel = Regex.Unescape(repoRel[1..^1]);
 
                     // Normalize: forward slashes, no leading slash, then leading /
                     repoRel = repoRel.Replace('\\', '/').Trim();

@@ -81,6 +81,7 @@ namespace Pelvonia.Cad.Panel.UI
         private List<PelvoniaRepositoryComponent> _libraryComponents = new();
         private ComponentDataModel _componentDataModel = new();
         private List<CadEntityRef> _xdataCurrentEntities = new();
+        private List<Dictionary<string, string>> _xdataValuesPerEntity = new();
         private ObservableCollection<PelvoniaRepositoryComponent> _componentsList = new ObservableCollection<PelvoniaRepositoryComponent>();
         private List<string> _staticXDataKeys = new();
         private List<string> _staticAttributeKeys = new();

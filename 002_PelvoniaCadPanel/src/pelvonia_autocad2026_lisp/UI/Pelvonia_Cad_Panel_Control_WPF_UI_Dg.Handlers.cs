@@ -42,7 +42,9 @@ namespace Pelvonia.Cad.Panel.UI
                 string clipboardText = Clipboard.GetText();
                 if (string.IsNullOrWhiteSpace(clipboardText)) return;
 
-                string[] lines = clipboardText.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+                // Blank lines are blank cells; only the line break that ends the copied text adds no row
+                string[] lines = clipboardText.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+                if (lines.Length > 1 && lines[^1].Length == 0) lines = lines[..^1];
                 if (lines.Length == 0) return;
 
                 // Check if first row is header
@@ -175,7 +177,7 @@ namespace Pelvonia.Cad.Panel.UI
 
                     while (rowIndex >= _componentDataModel.RawXDataPairs.Count)
                     {
-                        _componentDataModel.EnsureEmptyRawXDataRow();
+                        _componentDataModel.RawXDataPairs.Add(new XDataKeyValuePair());
                     }
 
                     var row = _componentDataModel.RawXDataPairs[rowIndex];
@@ -233,7 +235,7 @@ namespace Pelvonia.Cad.Panel.UI
         // Local Component List Handlers
         private void DgLocalComponentList_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Delete && Keyboard.Modifiers == ModifierKeys.None)
+            if (e.Key == Key.Delete && Keyboard.Modifiers == ModifierKeys.None && e.OriginalSource is not TextBox)
             {
                 DeleteSelectedCellsLocalComponentList();
                 e.Handled = true;
@@ -286,7 +288,9 @@ namespace Pelvonia.Cad.Panel.UI
                 string clipboardText = Clipboard.GetText();
                 if (string.IsNullOrWhiteSpace(clipboardText)) return;
 
-                string[] lines = clipboardText.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+                // Blank lines are blank cells (names kept); only the line break that ends the copied text adds no row
+                string[] lines = clipboardText.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+                if (lines.Length > 1 && lines[^1].Length == 0) lines = lines[..^1];
                 if (lines.Length == 0) return;
 
                 // Check if first row is header
@@ -312,12 +316,20 @@ namespace Pelvonia.Cad.Panel.UI
 
                     var comboItem = _componentList[comboRowIndex];
 
-                    // First column: Component Name -> apply immediately
+                    // First column: Component Name -> apply immediately (written to the entity's XData as a Name cell edit is)
                     if (cols.Length >= 1)
                     {
                         string newName = cols[0].Trim();
                         if (!string.IsNullOrEmpty(newName) && newName != comboItem.ComponentName)
                         {
+                            string err = "Renaming layouts or blocks from this list is not supported.";
+                            if (comboItem.ObjectType is "Layout" or "Block" || string.IsNullOrWhiteSpace(comboItem.ModelHandle) ||
+                                !_xdataCad.WriteXDataForApp(new CadEntityRef { HandleHex = comboItem.ModelHandle }, "pelvonia.cad",
+                                    WithComponentName(new CadEntityRef { HandleHex = comboItem.ModelHandle }, newName), out err))
+                            {
+                                ShowInfo($"Could not rename '{comboItem.ComponentName}': {err}", isError: true);
+                                continue;
+                            }
                             comboItem.ComponentName = newName;
                         }
                     }
@@ -347,6 +359,21 @@ namespace Pelvonia.Cad.Panel.UI
         }
 
         // ========== Helper Methods ==========
+
+        /// <summary>
+        /// The entity's pelvonia.cad XData with COMPONENT_NAME set to the given name; its other keys are kept.
+        /// </summary>
+        private List<XDataTypedValue> WithComponentName(CadEntityRef entity, string componentName)
+        {
+            var section = _xdataCad.ReadXData(entity, out _).Sections
+                .FirstOrDefault(s => string.Equals(s.AppName, "pelvonia.cad", StringComparison.OrdinalIgnoreCase));
+            var values = section?.Values
+                .Where(v => !(XDataReadWriteUtilities.TryParseJsonKeyValue(v.Value, out var key, out _) &&
+                              string.Equals(key, "COMPONENT_NAME", StringComparison.OrdinalIgnoreCase)))
+                .ToList() ?? new List<XDataTypedValue>();
+            values.Insert(0, XDataReadWriteUtilities.EncodeJsonKeyValue("COMPONENT_NAME", componentName));
+            return values;
+        }
 
         /// <summary>
         /// Tracks the original text of an item being edited (call on BeginningEdit).
@@ -420,7 +447,7 @@ namespace Pelvonia.Cad.Panel.UI
 
             string showed = (tb.Text ?? "").Trim();
             string initial = GetAndClearOriginalName(_componentListOriginalNames, item, item.ComponentName ?? "");
-            if (string.Equals(initial, showed, StringComparison.OrdinalIgnoreCase)) return;
+            if (e.EditAction == DataGridEditAction.Cancel || string.Equals(initial, showed, StringComparison.OrdinalIgnoreCase)) return;
 
             if (_xdataCad == null)
             {
@@ -453,10 +480,7 @@ namespace Pelvonia.Cad.Panel.UI
                 var handle = item.ModelHandle;
                 if (!string.IsNullOrWhiteSpace(handle))
                 {
-                    var values = new List<XDataTypedValue>
-                    {
-                        XDataReadWriteUtilities.EncodeJsonKeyValue("COMPONENT_NAME", showed)
-                    };
+                    var values = WithComponentName(new CadEntityRef { HandleHex = handle }, showed);
                     ok = _xdataCad.WriteXDataForApp(
                         new CadEntityRef { HandleHex = handle },
                         "pelvonia.cad",
@@ -487,6 +511,7 @@ namespace Pelvonia.Cad.Panel.UI
         /// </summary>
         private void DgComponentInfo_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel) return;
             SaveXDataIfNeeded();
         }
 
@@ -495,6 +520,7 @@ namespace Pelvonia.Cad.Panel.UI
         /// </summary>
         private void DgRawXData_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel) return;
             SaveXDataIfNeeded();
         }
 

@@ -310,11 +310,18 @@ namespace Pelvonia.Cad.Panel.UI
         {
             if (File.Exists(filePath))
             {
-                Process.Start(new ProcessStartInfo
+                try
                 {
-                    FileName = filePath,
-                    UseShellExecute = true
-                });
+                    Process.Start(new ProcessStartInfo
+                    {
+                        FileName = filePath,
+                        UseShellExecute = true
+                    });
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show($"Could not open file: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
 
@@ -488,7 +495,8 @@ namespace Pelvonia.Cad.Panel.UI
                         } while (File.Exists(destPath) || Directory.Exists(destPath));
                     }
 
-                    if (_isCutOperation)
+                    // Only what was cut here moves; files copied elsewhere since are copied
+                    if (_isCutOperation && _clipboardPaths.Contains(sourcePath))
                     {
                         if (Directory.Exists(sourcePath))
                         {

@@ -87,11 +87,8 @@ namespace Pelvonia.Cad.Panel.UI
                     // Reserve this name for this batch
                     existingNames.Add(candidateName);
 
-                    // Build KeyValueList with just COMPONENT_NAME
-                    var values = new List<Pelvonia.Cad.Panel.Models.XDataTypedValue>
-                    {
-                        XDataReadWriteUtilities.EncodeJsonKeyValue("COMPONENT_NAME", candidateName)
-                    };
+                    // Build KeyValueList with the new COMPONENT_NAME and the entity's other keys
+                    var values = WithComponentName(entity, candidateName);
 
                     if (_xdataCad.WriteXDataForApp(entity, "pelvonia.cad", values, out var err))
                     {
@@ -306,7 +303,14 @@ namespace Pelvonia.Cad.Panel.UI
 
             foreach (var entity in _xdataCurrentEntities)
             {
-                if (_xdataCad.WriteXDataForApp(entity, "pelvonia.cad", values, out var err))
+                // Where the selected entities differ "*" is shown: there each entity keeps its own value
+                var own = _xdataCurrentEntities.Count > 1 ? _xdataValuesPerEntity.ElementAtOrDefault(_xdataCurrentEntities.IndexOf(entity)) : null;
+                var entityValues = own == null ? values : values
+                    .Select(v => XDataReadWriteUtilities.TryParseJsonKeyValue(v.Value, out var key, out var value) && value == "*"
+                        ? (own.TryGetValue(key, out var ownValue) ? XDataReadWriteUtilities.EncodeJsonKeyValue(key, ownValue) : null)
+                        : v)
+                    .OfType<Pelvonia.Cad.Panel.Models.XDataTypedValue>().ToList();
+                if (_xdataCad.WriteXDataForApp(entity, "pelvonia.cad", entityValues, out var err))
                 {
                     succeeded++;
                 }
@@ -460,10 +464,6 @@ namespace Pelvonia.Cad.Panel.UI
                 {
                     _componentDataModel.Handle = selectedEntities[0].HandleHex ?? "(none)";
                     _componentDataModel.EntityType = FormatEntityType(selectedEntities[0].TypeName);
-                    if (isBlockEntity)
-                    {
-                        _componentDataModel.ComponentName = selectedEntities[0].BlockName;
-                    }
                 }
                 else
                 {
@@ -478,6 +478,12 @@ namespace Pelvonia.Cad.Panel.UI
 
             // Load XData from entities
             LoadXDataFromMultipleEntities(selectedEntities);
+
+            // A single block reference without a component name in its XData shows its block name
+            if (_componentDataModel is { IsBlockEntity: true } && string.IsNullOrEmpty(_componentDataModel.ComponentName))
+            {
+                _componentDataModel.ComponentName = selectedEntities[0].BlockName;
+            }
         }
 
         private List<Pelvonia.Cad.Panel.Models.CadEntityRef> GetSelectedEntities()
@@ -550,6 +556,7 @@ namespace Pelvonia.Cad.Panel.UI
                         }
                         valuesPerEntity.Add(dict);
                     }
+                    _xdataValuesPerEntity = valuesPerEntity;
 
                     var allKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     foreach (var d in valuesPerEntity)
@@ -881,7 +888,7 @@ namespace Pelvonia.Cad.Panel.UI
         private void DgComponentInfo_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             // DELETE key: Clears cell contents in Component Info (only if not static)
-            if (e.Key == Key.Delete && Keyboard.Modifiers == ModifierKeys.None)
+            if (e.Key == Key.Delete && Keyboard.Modifiers == ModifierKeys.None && e.OriginalSource is not TextBox)
             {
                 DeleteSelectedCellsComponentInfo();
                 e.Handled = true;
@@ -909,7 +916,7 @@ namespace Pelvonia.Cad.Panel.UI
         private void DgRawXData_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             // DELETE key: Clears cell contents in Raw XData (only if not read-only)
-            if (e.Key == Key.Delete && Keyboard.Modifiers == ModifierKeys.None)
+            if (e.Key == Key.Delete && Keyboard.Modifiers == ModifierKeys.None && e.OriginalSource is not TextBox)
             {
                 DeleteSelectedCellsRawXData();
                 e.Handled = true;

@@ -78,15 +78,16 @@ internal sealed class BricscadCadBridge : IXDataCadBridge
     /// <summary>The drawing's layouts in tab order, model space first.</summary>
     public List<CadLayoutInfo> GetAllLayouts(out string error)
     {
-        var layouts = new List<Layout>();
+        var infos = new List<CadLayoutInfo>();
         Run(out error, (doc, tr) =>
         {
+            var layouts = new List<Layout>();
             foreach (DBDictionaryEntry entry in (DBDictionary)tr.GetObject(doc.Database.LayoutDictionaryId, OpenMode.ForRead))
                 layouts.Add((Layout)tr.GetObject(entry.Value, OpenMode.ForRead));
+            infos.AddRange(layouts.OrderBy(l => l.TabOrder)
+                .Select(l => new CadLayoutInfo { Name = l.LayoutName, IsModelSpace = l.ModelType, HandleHex = l.Handle.ToString() }));
         });
-        return layouts.OrderBy(l => l.TabOrder)
-            .Select(l => new CadLayoutInfo { Name = l.LayoutName, IsModelSpace = l.ModelType, HandleHex = l.Handle.ToString() })
-            .ToList();
+        return infos;
     }
 
     public bool ActivateLayout(string layoutName, out string error) =>

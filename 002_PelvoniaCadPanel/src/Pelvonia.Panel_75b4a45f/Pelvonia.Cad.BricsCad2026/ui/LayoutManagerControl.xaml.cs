@@ -88,8 +88,8 @@ namespace Pelvonia.Cad.Panel.UI
                 PasteFromClipboard(grid);
                 e.Handled = true;
             }
-            // Delete
-            else if (e.Key == Key.Delete && Keyboard.Modifiers == ModifierKeys.None)
+            // Delete (not while a cell's text is being edited)
+            else if (e.Key == Key.Delete && Keyboard.Modifiers == ModifierKeys.None && e.OriginalSource is not TextBox)
             {
                 DeleteSelectedCells(grid);
                 e.Handled = true;
@@ -159,7 +159,9 @@ namespace Pelvonia.Cad.Panel.UI
 
                 if (string.IsNullOrEmpty(clipboardText)) return;
 
-                var rows = clipboardText.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+                // Blank lines are blank cells; only the line break that ends the copied text adds no row
+                var rows = clipboardText.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
+                if (rows.Length > 1 && rows[^1].Length == 0) rows = rows[..^1];
                 if (rows.Length == 0) return;
 
                 if (dataGrid == DgIdentificationBlockAttributes)

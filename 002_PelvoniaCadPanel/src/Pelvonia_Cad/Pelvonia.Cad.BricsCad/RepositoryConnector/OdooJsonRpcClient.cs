@@ -292,7 +292,9 @@ namespace SyroMex
 
             var fileEnvelope = await CallAsync("object", "execute_kw", fileArgs, ct).ConfigureAwait(false);
 
-            if (fileEnvelope["result"] is not JsonArray fileArr || fileArr.Count == 0)
+            if (fileEnvelope["result"] is not JsonArray fileArr)
+                throw CreateOdooException(fileEnvelope);
+            if (fileArr.Count == 0)
                 return new ComponentNameCheckResult { Exists = false };
 
             var fileIds = new List<int>();
@@ -337,7 +339,9 @@ namespace SyroMex
 
             var repEnvelope = await CallAsync("object", "execute_kw", repArgs, ct).ConfigureAwait(false);
 
-            if (repEnvelope["result"] is not JsonArray repArr || repArr.Count == 0)
+            if (repEnvelope["result"] is not JsonArray repArr)
+                throw CreateOdooException(repEnvelope);
+            if (repArr.Count == 0)
                 return new ComponentNameCheckResult { Exists = false };
 
             var rep = repArr[0];

@@ -248,12 +248,11 @@ namespace Pelvonia.Cad.Panel.UI
                     return;
                 }
 
-                // After insertion, get the layout again to find the newly inserted block with empty name
+                // After insertion, get the layout again to find the newly inserted block by its handle
                 // and set its name to #componentName
                 if (_xdataCad.GetLayoutLinkBlocks(layoutName, mappings, out var updatedRows, out var updatedTags, out var updateErr) && updatedRows != null)
                 {
-                    // The inserted block should be the one at the old Y position (but shifted up)
-                    var insertedBlock = updatedRows.FirstOrDefault(r => string.IsNullOrWhiteSpace(r.Attributes.GetValueOrDefault(mapping.NameAttributeTag, "")));
+                    var insertedBlock = updatedRows.FirstOrDefault(r => string.Equals(r.BlockHandle, newBlockHandle, StringComparison.OrdinalIgnoreCase));
                     if (insertedBlock != null && !string.IsNullOrWhiteSpace(mapping.NameAttributeTag))
                     {
                         // Set component name with # prefix
