@@ -260,7 +260,8 @@ public sealed class OdooServer : IDisposable
             "=" => JsonNode.DeepEquals(actual, value),
             "in" => value!.AsArray().Any(v => JsonNode.DeepEquals(actual, v)),
             "=ilike" => actual is JsonValue s && s.TryGetValue<string>(out var text)
-                        && Regex.IsMatch(text, "^" + Regex.Escape((string)value!).Replace("%", ".*").Replace("_", ".") + "$",
+                        && Regex.IsMatch(text, "^" + Regex.Replace((string)value!, @"(?s)\\(.)|%|_|.", m => m.Groups[1].Success
+                            ? Regex.Escape(m.Groups[1].Value) : m.Value == "%" ? ".*" : m.Value == "_" ? "." : Regex.Escape(m.Value)) + "$",
                             RegexOptions.IgnoreCase | RegexOptions.Singleline),
             _ => throw new OdooError("builtins.ValueError", $"Invalid leaf {leaf.ToJsonString()}")
         };

@@ -72,6 +72,7 @@ public sealed class OdooClientTests(OdooFixture f)
         Assert.Equal("beam-hea200.dwg", (await C.GetActiveComponentRepresentationFileAsync(Db, f.Uid, Pw, 2, "beam-hea200"))!.Name);
         Assert.Null(await C.GetActiveComponentRepresentationFileAsync(Db, f.Uid, Pw, 2, "DOOR-800")); // its file is inactive
         Assert.Null(await C.GetActiveComponentRepresentationFileAsync(Db, f.Uid, Pw, 1, "DOOR-900")); // other repository
+        Assert.Null(await C.GetActiveComponentRepresentationFileAsync(Db, f.Uid, Pw, 2, "BEAM_HEA200")); // _ is no wildcard
 
         var boq = await C.GetComponentBoqAsync(Db, f.Uid, Pw, 2, "DOOR-900");
         Assert.Equal([("HINGE-H1", 3m, "pcs"), ("HANDLE-L", 1m, "pcs")], boq.Select(l => (l.ComponentName, l.Quantity, l.Unit)));

@@ -694,7 +694,7 @@ namespace Pelvonia.Cad.Panel.UI
 			}
 
 			// Get mappings to build tooltip
-			string? repoRoot = GetLocalRepoPathForSelectedRepo();
+			string? repoRoot = string.IsNullOrWhiteSpace(_folderRoot) ? null : GetLocalRepoPathForSelectedRepo();
 			if (string.IsNullOrWhiteSpace(repoRoot))
 			{
 				button.ToolTip = $"{blockName}\n(Repository not selected)";

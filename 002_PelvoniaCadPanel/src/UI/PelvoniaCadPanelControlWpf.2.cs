@@ -71,6 +71,8 @@ namespace Pelvonia.Cad.Panel.UI
                                     int.TryParse((aheadResult.StdOut ?? "").Trim(), out ahead);
                                 }
                             }
+                            else
+                                AppendRepoStatus("Fetch warning: " + authEx.Message);
                         }
                         catch (Exception fallbackEx)
                         {
@@ -95,6 +97,8 @@ namespace Pelvonia.Cad.Panel.UI
                                 int.TryParse((aheadResult.StdOut ?? "").Trim(), out ahead);
                             }
                         }
+                        else
+                            AppendRepoStatus("Fetch warning: " + (fetchResult.StdErr ?? fetchResult.StdOut ?? "").Trim());
                     }
                     catch (Exception fetchEx)
                     {

@@ -57,7 +57,7 @@ namespace Pelvonia.Cad.Panel.UI
                 // If 2 columns: match by label name
                 string firstRowCheck = firstDataLineIndex < lines.Length ? lines[firstDataLineIndex] : "";
                 string[] firstRowCheckCols = firstRowCheck.Split('\t');
-                var labelMap = _componentDataModel.FilteredComponentInfoRows.Where(r => !r.IsReadOnly).ToDictionary(r => r.Label, r => r, StringComparer.OrdinalIgnoreCase);
+                var labelMap = _componentDataModel.FilteredComponentInfoRows.ToDictionary(r => r.Label, r => r, StringComparer.OrdinalIgnoreCase);
 
                 if (firstRowCheckCols.Length >= 2 && labelMap.ContainsKey(firstRowCheckCols[0].Trim()))
                 {
@@ -70,7 +70,7 @@ namespace Pelvonia.Cad.Panel.UI
                         string label = columns[0].Trim();
                         string value = columns[1].Trim();
 
-                        if (labelMap.TryGetValue(label, out var row))
+                        if (labelMap.TryGetValue(label, out var row) && !row.IsReadOnly)
                         {
                             row.Value = value;
                         }
@@ -302,7 +302,7 @@ namespace Pelvonia.Cad.Panel.UI
                 var selectedItem = DgLocalComponentList.SelectedItem as ComponentListItem;
                 if (selectedItem != null)
                 {
-                    startRowIndex = _componentList.IndexOf(selectedItem);
+                    startRowIndex = DgLocalComponentList.Items.IndexOf(selectedItem); // rows as shown (filtered, sorted)
                     if (startRowIndex < 0) startRowIndex = 0;
                 }
 
@@ -312,9 +312,9 @@ namespace Pelvonia.Cad.Panel.UI
                     if (cols.Length == 0) continue;
 
                     int comboRowIndex = startRowIndex + (i - dataStartIndex);
-                    if (comboRowIndex >= _componentList.Count) break;
+                    if (comboRowIndex >= DgLocalComponentList.Items.Count) break;
 
-                    var comboItem = _componentList[comboRowIndex];
+                    var comboItem = (ComponentListItem)DgLocalComponentList.Items[comboRowIndex];
 
                     // First column: Component Name -> apply immediately (written to the entity's XData as a Name cell edit is)
                     if (cols.Length >= 1)

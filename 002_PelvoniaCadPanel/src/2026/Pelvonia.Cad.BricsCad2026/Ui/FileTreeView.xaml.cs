@@ -483,6 +483,10 @@ namespace Pelvonia.Cad.Panel.UI
                     string fileName = Path.GetFileName(sourcePath);
                     string destPath = Path.Combine(targetFolder, fileName);
 
+                    // What was cut and is pasted where it already is stays as it is
+                    if (_isCutOperation && _clipboardPaths.Contains(sourcePath) && string.Equals(sourcePath, destPath, StringComparison.OrdinalIgnoreCase))
+                        continue;
+
                     // Handle name conflicts
                     if (File.Exists(destPath) || Directory.Exists(destPath))
                     {

@@ -203,7 +203,7 @@ namespace Pelvonia.Cad.Panel.UI
                 // If row exists, update it
                 if (targetRow >= 0 && targetRow < _identificationBlockAttributes.Count)
                 {
-                    _identificationBlockAttributes[targetRow].Value = value;
+                    ((IdentificationBlockAttribute)DgIdentificationBlockAttributes.Items[targetRow]).Value = value; // rows as shown (sorted)
                 }
                 else if (targetRow >= _identificationBlockAttributes.Count)
                 {

@@ -473,7 +473,7 @@ namespace SyroMex
 
             var domain = new JsonArray
             {
-                new JsonArray { "name", "=ilike", componentName },
+                new JsonArray { "name", "=ilike", LikeLiteral(componentName) },
                 new JsonArray { "file_id.repository_id", "=", repositoryId },
                 new JsonArray { "file_id.active", "=", true },
                 new JsonArray { "file_id.file_type", "=", "dwg" }
@@ -538,7 +538,7 @@ namespace SyroMex
             // Find a representation whose file is active, DWG and belongs to this repository.
             var domain = new JsonArray
             {
-                new JsonArray { "name", "=ilike", componentName },
+                new JsonArray { "name", "=ilike", LikeLiteral(componentName) },
                 new JsonArray { "file_id.repository_id", "=", repositoryId },
                 new JsonArray { "file_id.active", "=", true },
                 new JsonArray { "file_id.file_type", "=", "dwg" }
@@ -1453,6 +1453,9 @@ namespace SyroMex
                     jex);
             }
         }
+
+        /// <summary>The name as an =ilike pattern that matches only itself (case-insensitive): its %, _ and \ are escaped.</summary>
+        private static string LikeLiteral(string value) => value.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
 
         private static Exception CreateOdooException(JsonObject envelope)
         {

@@ -21,7 +21,7 @@ namespace Pelvonia.Cad.Panel.UI
             string blockPath = null;
             bool isEmbedded = false;
 
-            string localRepoPath = GetLocalRepoPathForSelectedRepo();
+            string localRepoPath = string.IsNullOrWhiteSpace(_folderRoot) ? null : GetLocalRepoPathForSelectedRepo();
             if (!string.IsNullOrWhiteSpace(localRepoPath))
             {
                 string blocksPath = GetBlocksPathFromPelvoniaConf(localRepoPath);

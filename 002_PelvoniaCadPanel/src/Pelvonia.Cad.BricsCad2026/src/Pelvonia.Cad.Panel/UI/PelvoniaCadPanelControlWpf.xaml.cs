@@ -189,7 +189,7 @@ namespace Pelvonia.Cad.Panel.UI
             }
 
             // Get mapping configuration from KCONF to know which NameAttributeTag to use
-            var localRepoPath = GetLocalRepoPathForSelectedRepo();
+            var localRepoPath = string.IsNullOrWhiteSpace(_folderRoot) ? null : GetLocalRepoPathForSelectedRepo();
             if (string.IsNullOrWhiteSpace(localRepoPath))
             {
                 AppendLibraryStatus("No repository selected.");
