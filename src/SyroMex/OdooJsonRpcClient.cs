@@ -107,8 +107,8 @@ namespace SyroMex
             if (password is null)
                 throw new ArgumentNullException(nameof(password));
 
-            var base0 = new Uri(_baseUrl.EndsWith("/") ? _baseUrl : _baseUrl + "/");
-            var uri = new Uri(base0, "web/session/authenticate");
+            var baseUri = new Uri(_baseUrl.EndsWith("/") ? _baseUrl : _baseUrl + "/");
+            var uri = new Uri(baseUri, "web/session/authenticate");
 
             var req = new JsonObject
             {
@@ -131,19 +131,19 @@ namespace SyroMex
             var body = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
 
             // 1) Preferred: Set-Cookie header
-            var confirmed = TryExtractSessionCookieFromHeaders(response);
-            if (!string.IsNullOrWhiteSpace(confirmed))
-                return confirmed;
+            var headerCookie = TryExtractSessionCookieFromHeaders(response);
+            if (!string.IsNullOrWhiteSpace(headerCookie))
+                return headerCookie;
 
             // 2) Fallback: session_id in the JSON body
             var session = TryExtractSessionCookieFromOdooAuthBody(body);
             if (!string.IsNullOrWhiteSpace(session))
                 return session;
 
-            var ct2 = response.Content.Headers.ContentType?.ToString() ?? "(none)";
+            var contentType = response.Content.Headers.ContentType?.ToString() ?? "(none)";
             throw new InvalidOperationException(
                 "Failed to get session cookie from Odoo authenticate response. " +
-                $"baseUrl='{_baseUrl}' status={(int)response.StatusCode} {response.ReasonPhrase} content-type={ct2}. " +
+                $"baseUrl='{_baseUrl}' status={(int)response.StatusCode} {response.ReasonPhrase} content-type={contentType}. " +
                 $"body-start={OdooJsonHelpers.SafeSnippet(body, 240)}");
         }
 
@@ -640,24 +640,12 @@ namespace SyroMex
             var domain = new JsonArray();
 
             // Add repository filter
-            var repositoryFilter = new JsonArray
-            {
-                "repository_id",
-                "=",
-                repositoryId
-            };
-            domain.Add(repositoryFilter);
+            domain.Add(new JsonArray { "repository_id", "=", repositoryId });
 
             // Add active filter if activeOnly is true
             if (activeOnly)
             {
-                var activeFilter = new JsonArray
-                {
-                    "active",
-                    "=",
-                    true
-                };
-                domain.Add(activeFilter);
+                domain.Add(new JsonArray { "active", "=", true });
             }
 
             // Build kwargs for fields and limit
@@ -943,7 +931,7 @@ namespace SyroMex
 
             // Build the many2many command: [[6, 0, [attachment_id]]]
             // This sets the many2many field to contain only this attachment ID
-            var file_attachmentFormat = new JsonArray
+            var fileAttachmentCommand = new JsonArray
             {
                 new JsonArray
                 {
@@ -955,7 +943,7 @@ namespace SyroMex
 
             var valObj = new JsonObject
             {
-                ["file_attachment"] = file_attachmentFormat
+                ["file_attachment"] = fileAttachmentCommand
             };
 
             var args = new JsonArray
@@ -1035,16 +1023,16 @@ namespace SyroMex
             if (string.IsNullOrWhiteSpace(sessionCookie)) throw new ArgumentException("Session cookie is required.", nameof(sessionCookie));
 
             var endpoint = $"{ApiEndpointPrefix}/{repositoryId}/git-access";
-            var json = await CallJsonControllerAsync<GitAccessInfo>(endpoint, sessionCookie, ct).ConfigureAwait(false);
-            if (!json.Success)
+            var access = await CallJsonControllerAsync<GitAccessInfo>(endpoint, sessionCookie, ct).ConfigureAwait(false);
+            if (!access.Success)
             {
-                var err = json.Error;
+                var err = access.Error;
                 if (string.IsNullOrWhiteSpace(err)) err = "Failed to get git access from Odoo.";
                 throw new InvalidOperationException(err);
             }
-            if (string.IsNullOrWhiteSpace(json.GitUrl) || string.IsNullOrWhiteSpace(json.Token))
+            if (string.IsNullOrWhiteSpace(access.GitUrl) || string.IsNullOrWhiteSpace(access.Token))
                 throw new InvalidOperationException("Odoo git-access response missing git_url/token.");
-            return json;
+            return access;
         }
 
         public async Task<GitSyncResult> GitSyncAsync(int repositoryId, string sessionCookie, CancellationToken ct = default)
@@ -1053,14 +1041,14 @@ namespace SyroMex
             if (string.IsNullOrWhiteSpace(sessionCookie)) throw new ArgumentException("Session cookie is required.", nameof(sessionCookie));
 
             var endpoint = $"{ApiEndpointPrefix}/{repositoryId}/git-sync";
-            var json = await CallJsonControllerAsync<GitSyncResult>(endpoint, sessionCookie, ct).ConfigureAwait(false);
-            if (!json.Success)
+            var result = await CallJsonControllerAsync<GitSyncResult>(endpoint, sessionCookie, ct).ConfigureAwait(false);
+            if (!result.Success)
             {
-                var err = json.Error;
+                var err = result.Error;
                 if (string.IsNullOrWhiteSpace(err)) err = "Failed to sync from git in Odoo.";
                 throw new InvalidOperationException(err);
             }
-            return json;
+            return result;
         }
 
         private async Task<T> CallJsonControllerAsync<T>(string endpoint, string sessionCookie, CancellationToken ct) where T : class
@@ -1110,8 +1098,7 @@ namespace SyroMex
             }
 
             // Success format: { "jsonrpc": "2.0", "id": N, "result": ... }
-            var result = envelope["result"];
-            if (result is not JsonObject resultObj)
+            if (envelope["result"] is not JsonObject resultObj)
             {
                 throw new InvalidOperationException(
                     $"Odoo response missing 'result'. endpoint={endpoint} body-start={OdooJsonHelpers.SafeSnippet(body, 240)}");
@@ -1411,7 +1398,7 @@ namespace SyroMex
 
             using var resp = await _http.SendAsync(req, ct).ConfigureAwait(false);
             var bodyStr = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
-            var ctHeader = resp.Content?.Headers?.ContentType?.ToString() ?? "";
+            var contentType = resp.Content?.Headers?.ContentType?.ToString() ?? "";
 
             if (string.IsNullOrWhiteSpace(bodyStr))
                 throw new HttpRequestException(
@@ -1423,7 +1410,7 @@ namespace SyroMex
                 throw new HttpRequestException(
                     $"Unexpected Odoo response: received HTML instead of JSON. " +
                     $"Check base URL '{_baseUrl}' and that the server is reachable. " +
-                    $"endpoint={endpoint} status={(int)resp.StatusCode} {resp.ReasonPhrase} content-type={ctHeader}. " +
+                    $"endpoint={endpoint} status={(int)resp.StatusCode} {resp.ReasonPhrase} content-type={contentType}. " +
                     $"body-start={OdooJsonHelpers.SafeSnippet(bodyStr, 240)}");
             }
 
@@ -1432,7 +1419,7 @@ namespace SyroMex
             {
                 throw new HttpRequestException(
                     $"HTTP {(int)resp.StatusCode} {resp.ReasonPhrase} from Odoo. " +
-                    $"endpoint={endpoint} content-type={ctHeader}. " +
+                    $"endpoint={endpoint} content-type={contentType}. " +
                     $"body-start={OdooJsonHelpers.SafeSnippet(bodyStr, 240)}");
             }
 
@@ -1449,7 +1436,7 @@ namespace SyroMex
             catch (JsonException jex)
             {
                 throw new InvalidOperationException(
-                    $"Invalid JSON received from Odoo. endpoint={endpoint} content-type={ctHeader}. body-start={OdooJsonHelpers.SafeSnippet(bodyStr, 240)}",
+                    $"Invalid JSON received from Odoo. endpoint={endpoint} content-type={contentType}. body-start={OdooJsonHelpers.SafeSnippet(bodyStr, 240)}",
                     jex);
             }
         }
