@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using Pelvonia.Cad.Panel.Constants;
 
 namespace Pelvonia.Cad.Panel.UI
 {
@@ -48,7 +49,7 @@ namespace Pelvonia.Cad.Panel.UI
                 Text = blockTag,
                 Foreground = Brushes.White,
                 VerticalAlignment = VerticalAlignment.Center,
-                Background = new SolidColorBrush(Color.FromRgb(45, 49, 53)),
+                Background = ColorConstants.BackgroundDarkBrush,
                 Padding = new Thickness(6, 3, 6, 3)
             };
             Grid.SetColumn(blockTagLabel, 0);
@@ -58,7 +59,7 @@ namespace Pelvonia.Cad.Panel.UI
             var arrowLabel = new TextBlock
             {
                 Text = "→",
-                Foreground = new SolidColorBrush(Color.FromRgb(211, 211, 211)),
+                Foreground = ColorConstants.ForegroundLightBrush,
                 VerticalAlignment = VerticalAlignment.Center,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 FontSize = 14

@@ -31,8 +31,8 @@ namespace Pelvonia.Cad.Panel.UI
             string format = new string('0', digits);
 
             // Show a preview of the first two names
-            string name1 = currentPrefix + (1).ToString(format);
-            string name2 = currentPrefix + (2).ToString(format);
+            string name1 = currentPrefix + 1.ToString(format);
+            string name2 = currentPrefix + 2.ToString(format);
             TxtPreview.Text = $"{name1}, {name2}, ...";
         }
 

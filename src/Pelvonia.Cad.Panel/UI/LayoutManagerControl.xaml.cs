@@ -1,3 +1,4 @@
+using Pelvonia.Cad.Panel.Constants;
 using Pelvonia.Cad.Panel.Interfaces;
 using Pelvonia.Cad.Panel.Models;
 using System;
@@ -614,13 +615,13 @@ namespace Pelvonia.Cad.Panel.UI
                 HideLinkBlocksMessage();
 
                 var columnWeights = CalculateLinkBlockColumnWeights(tagOrder, links);
-                var restrictedStyle = (Style)FindResource("UnifiedDataGridCellStyle");
+                var cellStyle = (Style)FindResource("UnifiedDataGridCellStyle");
                 var editableStyle = (Style)FindResource("UnifiedDataGridTextBoxEditingStyle");
                 var readOnlyStyle = (Style)FindResource("UnifiedDataGridTextBlockStyle");
 
                 // Cell style for button columns - remove any border and cursor change
                 var noCursorCellStyle = new Style(typeof(DataGridCell));
-                noCursorCellStyle.Setters.Add(new Setter(Control.BackgroundProperty, new SolidColorBrush(Color.FromRgb(45, 49, 53))));
+                noCursorCellStyle.Setters.Add(new Setter(Control.BackgroundProperty, ColorConstants.BackgroundDarkBrush));
                 noCursorCellStyle.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(0)));
                 noCursorCellStyle.Setters.Add(new Setter(UIElement.FocusableProperty, false));
 
@@ -630,8 +631,8 @@ namespace Pelvonia.Cad.Panel.UI
                     StringComparer.OrdinalIgnoreCase);
 
                 var headerStyle = new Style(typeof(System.Windows.Controls.Primitives.DataGridColumnHeader));
-                headerStyle.Setters.Add(new Setter(Control.BackgroundProperty, new SolidColorBrush(Color.FromRgb(45, 49, 53))));
-                headerStyle.Setters.Add(new Setter(Control.ForegroundProperty, new SolidColorBrush(Color.FromRgb(211, 211, 211))));
+                headerStyle.Setters.Add(new Setter(Control.BackgroundProperty, ColorConstants.BackgroundDarkBrush));
+                headerStyle.Setters.Add(new Setter(Control.ForegroundProperty, ColorConstants.ForegroundLightBrush));
                 headerStyle.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(0)));
                 headerStyle.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(4,4,4,4)));
                 headerStyle.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Left));
@@ -649,7 +650,7 @@ namespace Pelvonia.Cad.Panel.UI
                         Header = headerElement,
                         HeaderStyle = headerStyle,
                         Width = new DataGridLength(columnWeights.TryGetValue(tag, out var colWeight) ? colWeight : 1, DataGridLengthUnitType.Star),
-                        CellStyle = restrictedStyle,
+                        CellStyle = cellStyle,
                         ClipboardContentBinding = new System.Windows.Data.Binding($"Attributes[{tag}]")
                     };
                     column.SetValue(FrameworkElement.TagProperty, tag);
@@ -704,7 +705,7 @@ namespace Pelvonia.Cad.Panel.UI
                 insertButtonFactory.SetValue(FrameworkElement.HeightProperty, (double)20);
                 insertButtonFactory.SetValue(Control.FontSizeProperty, (double)12);
                 insertButtonFactory.SetValue(Control.FontWeightProperty, FontWeights.Bold);
-                insertButtonFactory.SetValue(Control.ForegroundProperty, new SolidColorBrush(Color.FromRgb(100, 200, 100)));
+                insertButtonFactory.SetValue(Control.ForegroundProperty, ColorConstants.ButtonGreenBrush);
                 insertButtonFactory.SetValue(Control.BackgroundProperty, Brushes.Transparent);
                 insertButtonFactory.SetValue(Control.BorderThicknessProperty, new Thickness(0));
                 insertButtonFactory.SetValue(FrameworkElement.CursorProperty, Cursors.Hand);
@@ -777,7 +778,7 @@ namespace Pelvonia.Cad.Panel.UI
                 VerticalAlignment = VerticalAlignment.Center,
                 Foreground = isMapped
                     ? new SolidColorBrush(Color.FromRgb(186, 104, 200))
-                    : new SolidColorBrush(Color.FromRgb(211, 211, 211)),
+                    : ColorConstants.ForegroundLightBrush,
                 FontWeight = isNameAttribute ? FontWeights.Bold : FontWeights.Normal
             };
 
@@ -964,15 +965,15 @@ namespace Pelvonia.Cad.Panel.UI
             }
 
             // Raise columns below 10% to 10%, taking the excess from larger columns proportionally
-            var capped = maxLengths.Where(w => w.Value < 10.0).ToList();
-            double excessToDistribute = capped.Sum(w => 10.0 - w.Value);
+            var belowMinimum = maxLengths.Where(w => w.Value < 10.0).ToList();
+            double excessToDistribute = belowMinimum.Sum(w => 10.0 - w.Value);
 
             var remaining = maxLengths.Where(w => w.Value >= 10.0).ToList();
             double remainingTotal = remaining.Sum(w => w.Value);
 
             if (excessToDistribute > 0 && remainingTotal > excessToDistribute && remaining.Count > 0)
             {
-                foreach (var w in capped)
+                foreach (var w in belowMinimum)
                     maxLengths[w.Key] = 10.0;
 
                 foreach (var w in remaining)
@@ -1045,11 +1046,11 @@ namespace Pelvonia.Cad.Panel.UI
 
             var layoutName = SelectedLayout.Name;
             var errors = new List<string>();
-            var componentNameAttributes = ApplyIdentificationBlockAttributesWithComponentNameHandling(layoutName, ref layoutName, errors);
+            var attributes = ApplyIdentificationBlockAttributesWithComponentNameHandling(layoutName, ref layoutName, errors);
 
-            if (componentNameAttributes != null && componentNameAttributes.Count > 0)
+            if (attributes != null && attributes.Count > 0)
             {
-                if (!_xdataCad.SetLayoutIdentificationBlockAttributes(layoutName, _componentNameBlockMappings, componentNameAttributes, out var idErr)
+                if (!_xdataCad.SetLayoutIdentificationBlockAttributes(layoutName, _componentNameBlockMappings, attributes, out var idErr)
                     && !string.IsNullOrWhiteSpace(idErr))
                 {
                     errors.Add($"Title block: {idErr}");
@@ -1103,11 +1104,11 @@ namespace Pelvonia.Cad.Panel.UI
 
             var layoutName = SelectedLayout.Name;
             var errors = new List<string>();
-            var componentNameAttributes = ApplyIdentificationBlockAttributesWithComponentNameHandling(layoutName, ref layoutName, errors);
+            var attributes = ApplyIdentificationBlockAttributesWithComponentNameHandling(layoutName, ref layoutName, errors);
 
-            if (componentNameAttributes != null && componentNameAttributes.Count > 0)
+            if (attributes != null && attributes.Count > 0)
             {
-                if (!_xdataCad.SetLayoutIdentificationBlockAttributes(layoutName, _componentNameBlockMappings, componentNameAttributes, out var idErr)
+                if (!_xdataCad.SetLayoutIdentificationBlockAttributes(layoutName, _componentNameBlockMappings, attributes, out var idErr)
                     && !string.IsNullOrWhiteSpace(idErr))
                 {
                     errors.Add($"Title block: {idErr}");
@@ -1219,11 +1220,11 @@ namespace Pelvonia.Cad.Panel.UI
         private bool TryApplyPendingLinkBlockChanges(ref string layoutName, out string errorMessage)
         {
             var errors = new List<string>();
-            var componentNameAttributes = ApplyIdentificationBlockAttributesWithComponentNameHandling(layoutName, ref layoutName, errors);
+            var attributes = ApplyIdentificationBlockAttributesWithComponentNameHandling(layoutName, ref layoutName, errors);
 
-            if (componentNameAttributes != null && componentNameAttributes.Count > 0)
+            if (attributes != null && attributes.Count > 0)
             {
-                if (!_xdataCad.SetLayoutIdentificationBlockAttributes(layoutName, _componentNameBlockMappings, componentNameAttributes, out var idErr)
+                if (!_xdataCad.SetLayoutIdentificationBlockAttributes(layoutName, _componentNameBlockMappings, attributes, out var idErr)
                     && !string.IsNullOrWhiteSpace(idErr))
                 {
                     errors.Add($"Title block: {idErr}");
