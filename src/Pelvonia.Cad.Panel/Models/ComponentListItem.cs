@@ -17,7 +17,7 @@ public sealed class ComponentListItem
     public string ObjectType { get; init; } = "";
 
     /// <summary>Where it is, e.g. "in BLOCKNAME" for an entity inside a block definition.</summary>
-    public string EntityType { get; init; } = "";
+    public string Location { get; init; } = "";
 
     public string ComponentType { get; init; } = "";
     public string? BlockName { get; init; }

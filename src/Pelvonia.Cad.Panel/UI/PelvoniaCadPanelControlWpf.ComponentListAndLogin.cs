@@ -15,7 +15,7 @@ namespace Pelvonia.Cad.Panel.UI
     /// </summary>
     public partial class PelvoniaCadPanelControlWpf : UserControl
     {
-        #region Components Tab Event Handlers
+        #region Local Component List Tab Event Handlers
 
         private void BtnComponentListActivate_Click(object sender, RoutedEventArgs e)
         {
@@ -73,12 +73,12 @@ namespace Pelvonia.Cad.Panel.UI
                 DgLocalComponentList,
                 TxtLocalComponentFilter,
                 (ComponentListItem item) =>
-                    $"{item.ComponentName} {item.EntityType} {item.ComponentType}");
+                    $"{item.ComponentName} {item.Location} {item.ComponentType}");
         }
 
         #endregion
 
-        #region Options Tab Event Handlers
+        #region Login
 
         private async System.Threading.Tasks.Task EnsureGitIdentitySetAsync()
         {
@@ -141,10 +141,10 @@ namespace Pelvonia.Cad.Panel.UI
             // Fetch user identity (name + email) and configure git user.name & user.email
             await EnsureGitIdentitySetAsync().ConfigureAwait(true);
 
-            // Enable repository selection ComboBox in Version Control tab after login
+            // Enable repository selection ComboBox in Settings tab after login
             if (SettingsTabControl?.RepoSelectComboBox != null)
                 SettingsTabControl.RepoSelectComboBox.IsEnabled = true;
-            // Enable Library folder chooser after login
+            // Enable Library repository ComboBox after login
             if (LibraryTabControl?.RepoComboBox != null)
                 LibraryTabControl.RepoComboBox.IsEnabled = true;
 

@@ -91,12 +91,12 @@ namespace Pelvonia.Cad.Panel.UI
                         int rowIndex = startRowIndex + (i - firstDataLineIndex);
                         if (rowIndex >= _componentDataModel.FilteredComponentInfoRows.Count) break;
 
-                        var forceRow = _componentDataModel.FilteredComponentInfoRows[rowIndex];
-                        if (forceRow.IsReadOnly) continue;
+                        var targetRow = _componentDataModel.FilteredComponentInfoRows[rowIndex];
+                        if (targetRow.IsReadOnly) continue;
 
                         string[] cols = lines[i].Split('\t');
                         string value = cols[cols.Length - 1].Trim();
-                        forceRow.Value = value;
+                        targetRow.Value = value;
                     }
                 }
             }
@@ -266,7 +266,7 @@ namespace Pelvonia.Cad.Panel.UI
                 sb.AppendLine("Component\tType\tHandle");
                 foreach (var comp in _componentList)
                 {
-                    sb.AppendLine($"{comp.ComponentName}\t{comp.EntityType}\t{comp.ModelHandle}");
+                    sb.AppendLine($"{comp.ComponentName}\t{comp.Location}\t{comp.ModelHandle}");
                 }
                 Clipboard.SetText(sb.ToString());
             }
@@ -311,26 +311,26 @@ namespace Pelvonia.Cad.Panel.UI
                     string[] cols = lines[i].Split('\t');
                     if (cols.Length == 0) continue;
 
-                    int comboRowIndex = startRowIndex + (i - dataStartIndex);
-                    if (comboRowIndex >= DgLocalComponentList.Items.Count) break;
+                    int rowIndex = startRowIndex + (i - dataStartIndex);
+                    if (rowIndex >= DgLocalComponentList.Items.Count) break;
 
-                    var comboItem = (ComponentListItem)DgLocalComponentList.Items[comboRowIndex];
+                    var targetItem = (ComponentListItem)DgLocalComponentList.Items[rowIndex];
 
                     // First column: Component Name -> apply immediately (written to the entity's XData as a Name cell edit is)
                     if (cols.Length >= 1)
                     {
                         string newName = cols[0].Trim();
-                        if (!string.IsNullOrEmpty(newName) && newName != comboItem.ComponentName)
+                        if (!string.IsNullOrEmpty(newName) && newName != targetItem.ComponentName)
                         {
                             string err = "Renaming layouts or blocks from this list is not supported.";
-                            if (comboItem.ObjectType is "Layout" or "Block" || string.IsNullOrWhiteSpace(comboItem.ModelHandle) ||
-                                !_xdataCad.WriteXDataForApp(new CadEntityRef { HandleHex = comboItem.ModelHandle }, "pelvonia.cad",
-                                    WithComponentName(new CadEntityRef { HandleHex = comboItem.ModelHandle }, newName), out err))
+                            if (targetItem.ObjectType is "Layout" or "Block" || string.IsNullOrWhiteSpace(targetItem.ModelHandle) ||
+                                !_xdataCad.WriteXDataForApp(new CadEntityRef { HandleHex = targetItem.ModelHandle }, "pelvonia.cad",
+                                    WithComponentName(new CadEntityRef { HandleHex = targetItem.ModelHandle }, newName), out err))
                             {
-                                ShowInfo($"Could not rename '{comboItem.ComponentName}': {err}", isError: true);
+                                ShowInfo($"Could not rename '{targetItem.ComponentName}': {err}", isError: true);
                                 continue;
                             }
-                            comboItem.ComponentName = newName;
+                            targetItem.ComponentName = newName;
                         }
                     }
                 }
@@ -445,9 +445,9 @@ namespace Pelvonia.Cad.Panel.UI
             var tb = e.EditingElement as TextBox ?? FindVisualChild<TextBox>(e.EditingElement);
             if (tb == null) return;
 
-            string showed = (tb.Text ?? "").Trim();
+            string newName = (tb.Text ?? "").Trim();
             string initial = GetAndClearOriginalName(_componentListOriginalNames, item, item.ComponentName ?? "");
-            if (e.EditAction == DataGridEditAction.Cancel || string.Equals(initial, showed, StringComparison.OrdinalIgnoreCase)) return;
+            if (e.EditAction == DataGridEditAction.Cancel || string.Equals(initial, newName, StringComparison.OrdinalIgnoreCase)) return;
 
             if (_xdataCad == null)
             {
@@ -456,7 +456,7 @@ namespace Pelvonia.Cad.Panel.UI
                 return;
             }
 
-            if (string.IsNullOrWhiteSpace(showed))
+            if (string.IsNullOrWhiteSpace(newName))
             {
                 AppendXDataStatus("Component name cannot be empty.", isWarning: true);
                 item.ComponentName = initial;
@@ -480,14 +480,14 @@ namespace Pelvonia.Cad.Panel.UI
                 var handle = item.ModelHandle;
                 if (!string.IsNullOrWhiteSpace(handle))
                 {
-                    var values = WithComponentName(new CadEntityRef { HandleHex = handle }, showed);
+                    var values = WithComponentName(new CadEntityRef { HandleHex = handle }, newName);
                     ok = _xdataCad.WriteXDataForApp(
                         new CadEntityRef { HandleHex = handle },
                         "pelvonia.cad",
                         values,
                         out err);
                     if (ok)
-                        AppendXDataStatus($"Component name updated: '{initial}' → '{showed}'", isWarning: false);
+                        AppendXDataStatus($"Component name updated: '{initial}' → '{newName}'", isWarning: false);
                 }
                 else
                 {
@@ -503,7 +503,7 @@ namespace Pelvonia.Cad.Panel.UI
                 return;
             }
 
-            DeferRefresh(new Action(RefreshComponentList));
+            DeferRefresh(RefreshComponentList);
         }
 
         /// <summary>
@@ -550,15 +550,15 @@ namespace Pelvonia.Cad.Panel.UI
                 return;
             }
 
-            var layoutComponents = _xdataCad.GetAllLayouts(out string errLayouts);
+            var layouts = _xdataCad.GetAllLayouts(out string errLayouts);
             List<CadLayoutInfo> layoutComponentsFiltered = null;
-            if (layoutComponents != null && layoutComponents.Count > 0)
+            if (layouts != null && layouts.Count > 0)
             {
                 List<string> componentNameBlockMappings = PelvoniaConfParser.LoadPelvoniaConf(PelvoniaCadSettingsStore.GetCurrentRepositoryPath(), _isLoggedIn).ComponentNameBlockMappings;
                 if (componentNameBlockMappings.Count > 0)
                 {
                     layoutComponentsFiltered = new List<CadLayoutInfo>();
-                    foreach (var layout in layoutComponents)
+                    foreach (var layout in layouts)
                     {
                         if (layout.IsModelSpace) continue;
                         if (_xdataCad.GetLayoutComponentName(layout.Name, componentNameBlockMappings, out var compName, out errLayouts) && !string.IsNullOrWhiteSpace(compName))
@@ -604,7 +604,7 @@ namespace Pelvonia.Cad.Panel.UI
             {
                 var compName = m.ComponentName ?? "(no name)";
                 var entType = FormatEntityType(m.EntityType ?? "Entity");
-                var locType = m.IsInsideBlockDefinition && !string.IsNullOrEmpty(m.BlockName)
+                var location = m.IsInsideBlockDefinition && !string.IsNullOrEmpty(m.BlockName)
                     ? "in " + m.BlockName
                     : "";
                 list.Add(new ComponentListItem
@@ -613,7 +613,7 @@ namespace Pelvonia.Cad.Panel.UI
                     ModelHandle = m.HandleHex ?? "",
                     PaperHandle = "",
                     ObjectType = entType,
-                    EntityType = locType,
+                    Location = location,
                     ComponentType = m.ComponentType ?? "",
                     BlockName = m.IsInsideBlockDefinition ? m.BlockName : null
                 });
@@ -629,7 +629,7 @@ namespace Pelvonia.Cad.Panel.UI
                         ModelHandle = m.HandleHex ?? "",
                         PaperHandle = "",
                         ObjectType = "Block",
-                        EntityType = "",
+                        Location = "",
                         BlockName = m.BlockName,
                         TargetComponents = m.TargetComponents
                     });
@@ -647,7 +647,7 @@ namespace Pelvonia.Cad.Panel.UI
                         ModelHandle = "",
                         PaperHandle = layout.HandleHex ?? "",
                         ObjectType = "Layout",
-                        EntityType = "",
+                        Location = "",
                         LayoutName = layout.Name
                     });
                 }
@@ -687,7 +687,7 @@ namespace Pelvonia.Cad.Panel.UI
             {
                 var key = m.ComponentName ?? "(no name)";
                 var entType = FormatEntityType(m.EntityType ?? "Entity");
-                var locType = m.IsInsideBlockDefinition && !string.IsNullOrEmpty(m.BlockName)
+                var location = m.IsInsideBlockDefinition && !string.IsNullOrEmpty(m.BlockName)
                     ? "in " + m.BlockName
                     : "";
                 var repr = new ComponentRepresentation
@@ -695,7 +695,7 @@ namespace Pelvonia.Cad.Panel.UI
                     HandleHex = m.HandleHex ?? "",
                     EntityType = entType,
                     BlockName = m.IsInsideBlockDefinition ? m.BlockName : null,
-                    Location = locType
+                    Location = location
                 };
 
                 if (!grouped.TryGetValue(key, out var item))
@@ -705,7 +705,7 @@ namespace Pelvonia.Cad.Panel.UI
                         ComponentName = key,
                         ModelHandle = m.HandleHex ?? "",
                         ObjectType = entType,
-                        EntityType = locType
+                        Location = location
                     };
                     grouped[key] = item;
                 }
@@ -774,11 +774,11 @@ namespace Pelvonia.Cad.Panel.UI
         /// </summary>
         private void BtnComponentListSelect_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is Button btn && btn.Tag is ComponentListItem comboItem)
+            if (sender is Button btn && btn.Tag is ComponentListItem item)
             {
-                if (string.IsNullOrEmpty(comboItem.ModelHandle)) return;
+                if (string.IsNullOrEmpty(item.ModelHandle)) return;
                 if (_xdataCad == null) return;
-                if (!_xdataCad.SelectEntityByHandle(comboItem.ModelHandle, out var err))
+                if (!_xdataCad.SelectEntityByHandle(item.ModelHandle, out var err))
                 {
                     AppendComponentListStatus($"Select failed: {err}", isError: true);
                 }
