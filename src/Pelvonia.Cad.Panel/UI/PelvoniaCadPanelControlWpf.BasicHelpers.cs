@@ -249,8 +249,7 @@ namespace Pelvonia.Cad.Panel.UI
         }
 
         /// <summary>
-        /// Unified method to append status to the appropriate tab.
-        /// Centralizes status routing logic for easier maintenance and consistency.
+        /// Appends a status line to the status box of the given tab.
         /// </summary>
         private void AppendStatus(StatusTarget target, string text, bool isError = false, bool isWarning = false)
         {
@@ -259,7 +258,7 @@ namespace Pelvonia.Cad.Panel.UI
         }
 
         /// <summary>
-        /// Unified method to set status for the appropriate tab (single message, clears previous).
+        /// Sets the status of the given tab (single message, clears previous).
         /// </summary>
         private void SetStatus(StatusTarget target, string text, bool isError = false)
         {
@@ -268,7 +267,7 @@ namespace Pelvonia.Cad.Panel.UI
         }
 
         /// <summary>
-        /// Unified method to clear status for the appropriate tab.
+        /// Clears the status of the given tab.
         /// </summary>
         private void ClearStatus(StatusTarget target)
         {
@@ -400,7 +399,7 @@ namespace Pelvonia.Cad.Panel.UI
         private void ShowError(Exception ex)
         {
             // Check if this is a user cancellation
-            if (ex is OperationCanceledException opEx)
+            if (ex is OperationCanceledException)
             {
                 var opMessage = ex.Message ?? "";
                 // Check if message contains timeout-related keywords
@@ -482,7 +481,7 @@ namespace Pelvonia.Cad.Panel.UI
                 // Enable single-click editing for DataGrid
                 DgComponentInfo.PreviewMouseLeftButtonDown += DataGrid_SingleClickToEdit;
 
-                // Add keyboard shortcut for save
+                // Delete, Ctrl+C and Ctrl+V
                 DgComponentInfo.PreviewKeyDown += DgComponentInfo_PreviewKeyDown;
 
                 // Add cell edit ending handler
@@ -496,7 +495,7 @@ namespace Pelvonia.Cad.Panel.UI
                 // Enable single-click editing for DataGrid
                 DgRawXData.PreviewMouseLeftButtonDown += DataGrid_SingleClickToEdit;
 
-                // Add keyboard shortcut for save
+                // Delete, Ctrl+C and Ctrl+V
                 DgRawXData.PreviewKeyDown += DgRawXData_PreviewKeyDown;
 
                 // Add cell edit ending handler
@@ -569,18 +568,18 @@ namespace Pelvonia.Cad.Panel.UI
                 }
 
                 var confPath = PelvoniaConfParser.GetActivePelvoniaConfPath(repoPath, _isLoggedIn);
-                var txtBox = SettingsTabControl?.PelvoniaConfPathText;
-                if (txtBox != null)
+                var confPathText = SettingsTabControl?.PelvoniaConfPathText;
+                if (confPathText != null)
                 {
                     if (!string.IsNullOrWhiteSpace(confPath) && File.Exists(confPath))
                     {
-                        txtBox.Text = confPath;
-                        txtBox.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(211, 211, 211)); // Light gray
+                        confPathText.Text = confPath;
+                        confPathText.Foreground = ColorConstants.ForegroundLightBrush;
                     }
                     else
                     {
-                        txtBox.Text = "(not found)";
-                        txtBox.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(231, 76, 60)); // Red
+                        confPathText.Text = "(not found)";
+                        confPathText.Foreground = ColorConstants.StatusErrorBrush;
                     }
                 }
             }
@@ -603,7 +602,7 @@ namespace Pelvonia.Cad.Panel.UI
             Action onSelectionChanged = () => RefreshXDataFromCad(true);
             _xdataCad.SubscribeToSelectionChanges(onSelectionChanged);
 
-            // Subscribe to layout changes to update layout cache
+            // Subscribe to layout changes to show the XData tab only on the Model layout
             SubscribeToLayoutChanges();
             UpdateXDataTabVisibility();
         }

@@ -328,15 +328,15 @@ namespace Pelvonia.Cad.Panel.UI
             }
         }
 
-        private void UpdateRepoCommitHistory(IReadOnlyList<(string Hash, string Author, string Date, string Time, string Summary, bool IsCurrent)>? remoteCommits, IReadOnlyList<(string Hash, string Author, string Date, string Time, string Summary)>? localCommits, string currentBranch = "")
+        private void UpdateRepoCommitHistory(IReadOnlyList<(string Hash, string Author, string Date, string Time, string Summary, bool IsRemote)>? commitHistory, IReadOnlyList<(string Hash, string Author, string Date, string Time, string Summary)>? localCommits, string currentBranch = "")
         {
             var colorHash   = Color.FromRgb(100, 180, 255);   // #64B4FF — blue
-            var colorCurHash = Color.FromRgb(255, 120, 180);  // #FF78B4 — pink (current commit)
+            var colorRemoteHash = Color.FromRgb(255, 120, 180);  // #FF78B4 — pink (remote commit not yet pulled)
             var colorGray   = Color.FromRgb(211, 211, 211);   // #D3D3D3 — gray
 
             try
             {
-                var remoteCount = remoteCommits?.Count ?? 0;
+                var historyCount = commitHistory?.Count ?? 0;
                 var localCount  = localCommits?.Count  ?? 0;
 
                 // ── Active branch label ───────────────────────────────────────
@@ -410,7 +410,7 @@ namespace Pelvonia.Cad.Panel.UI
                     {
                         Foreground = new SolidColorBrush(colorGray)
                     });
-                    TbRepoCommitHistoryHeader.Inlines.Add(new Run($"({remoteCount})")
+                    TbRepoCommitHistoryHeader.Inlines.Add(new Run($"({historyCount})")
                     {
                         Foreground = new SolidColorBrush(colorGray),
                         FontWeight = System.Windows.FontWeights.Bold
@@ -424,7 +424,7 @@ namespace Pelvonia.Cad.Panel.UI
                     var para = new Paragraph();
                     para.Margin = new System.Windows.Thickness(0); // No spacing between paragraphs
 
-                    if (remoteCount <= 0)
+                    if (historyCount <= 0)
                     {
                         para.Inlines.Add(new Run("(no commit history)")
                         {
@@ -433,9 +433,9 @@ namespace Pelvonia.Cad.Panel.UI
                     }
                     else
                     {
-                        foreach (var c in remoteCommits!)
+                        foreach (var c in commitHistory!)
                         {
-                            var brushColor = c.IsCurrent ? colorCurHash : colorHash;
+                            var brushColor = c.IsRemote ? colorRemoteHash : colorHash;
                             para.Inlines.Add(new Run(c.Hash + " ")
                             {
                                 Foreground = new SolidColorBrush(brushColor),

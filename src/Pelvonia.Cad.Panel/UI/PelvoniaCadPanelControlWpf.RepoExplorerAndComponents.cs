@@ -182,13 +182,13 @@ namespace Pelvonia.Cad.Panel.UI
             // Get selected link block from dropdown
             var selectedLinkBlock = CmbLinkBlock?.SelectedItem?.ToString();
 
-            if (string.IsNullOrWhiteSpace(selectedLinkBlock) || selectedLinkBlock == "no block selected")
+            if (string.IsNullOrWhiteSpace(selectedLinkBlock) || selectedLinkBlock == NoLinkBlockOption)
             {
                 AppendLibraryStatus("Please select a link block in Settings first.");
                 return;
             }
 
-            // Get mapping configuration from KCONF to know which NameAttributeTag to use
+            // Get mapping configuration from pelvonia.conf to know which NameAttributeTag to use
             var localRepoPath = string.IsNullOrWhiteSpace(_folderRoot) ? null : GetLocalRepoPathForSelectedRepo();
             if (string.IsNullOrWhiteSpace(localRepoPath))
             {
@@ -383,8 +383,8 @@ namespace Pelvonia.Cad.Panel.UI
 
         private void BtnComponentRowBottomUp_Click(object sender, RoutedEventArgs e)
         {
-            var _ = sender as System.Windows.Controls.Button;
-            var component = _?.Tag as PelvoniaRepositoryComponent;
+            var button = sender as System.Windows.Controls.Button;
+            var component = button?.Tag as PelvoniaRepositoryComponent;
             
             var componentName = component?.Name ?? "Unknown";
 
@@ -414,8 +414,8 @@ namespace Pelvonia.Cad.Panel.UI
 
         private void BtnComponentRowTopDown_Click(object sender, RoutedEventArgs e)
         {
-            var _ = sender as System.Windows.Controls.Button;
-            var component = _?.Tag as PelvoniaRepositoryComponent;
+            var button = sender as System.Windows.Controls.Button;
+            var component = button?.Tag as PelvoniaRepositoryComponent;
             var componentName = component?.Name ?? "Unknown";
 
             var analysisWindow = new System.Windows.Window
@@ -444,8 +444,8 @@ namespace Pelvonia.Cad.Panel.UI
 
         private void BtnLocalComponentRowBottomUp_Click(object sender, RoutedEventArgs e)
         {
-            var _ = sender as System.Windows.Controls.Button;
-            var localComponent = _?.Tag as Pelvonia.Cad.Panel.Models.ComponentListItem;
+            var button = sender as System.Windows.Controls.Button;
+            var localComponent = button?.Tag as Pelvonia.Cad.Panel.Models.ComponentListItem;
             var componentName = localComponent?.ComponentName ?? "Unknown";
 
             var analysisWindow = new System.Windows.Window
@@ -474,8 +474,8 @@ namespace Pelvonia.Cad.Panel.UI
 
         private void BtnLocalComponentRowTopDown_Click(object sender, RoutedEventArgs e)
         {
-            var _ = sender as System.Windows.Controls.Button;
-            var localComponent = _?.Tag as Pelvonia.Cad.Panel.Models.ComponentListItem;
+            var button = sender as System.Windows.Controls.Button;
+            var localComponent = button?.Tag as Pelvonia.Cad.Panel.Models.ComponentListItem;
             var componentName = localComponent?.ComponentName ?? "Unknown";
 
             var analysisWindow = new System.Windows.Window
@@ -504,8 +504,8 @@ namespace Pelvonia.Cad.Panel.UI
 
         private void BtnComponentRowHistory_Click(object sender, RoutedEventArgs e)
         {
-            var _ = sender as System.Windows.Controls.Button;
-            var component = _?.Tag as PelvoniaRepositoryComponent;
+            var button = sender as System.Windows.Controls.Button;
+            var component = button?.Tag as PelvoniaRepositoryComponent;
             
             var componentName = component?.Name ?? "Unknown";
 

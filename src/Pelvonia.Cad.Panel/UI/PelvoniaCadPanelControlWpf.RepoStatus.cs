@@ -49,7 +49,7 @@ namespace Pelvonia.Cad.Panel.UI
                 {
                     try
                     {
-                        (behind, ahead) = await WithAuthenticatedRemoteAsync(repoId, localRoot, async (access, effectiveUrl) =>
+                        (behind, ahead) = await WithAuthenticatedRemoteAsync(repoId, localRoot, async (access, branch) =>
                         {
                             return await GetRepoAheadBehindWithPatAsync(access.Token ?? "", access.GitUrl ?? "", localRoot);
                         }).ConfigureAwait(true);
@@ -107,8 +107,7 @@ namespace Pelvonia.Cad.Panel.UI
                 }
 
                 var head = await GitRunner.GetHeadShortAsync(localRoot, GetNewCancellationToken()).ConfigureAwait(true);
-                var ct2 = GetNewCancellationToken();
-                var status = await GitRunner.RunAsync(localRoot, "-c core.quotepath=false status --porcelain=v1 -b --untracked-files=all", ct2).ConfigureAwait(true);
+                var status = await GitRunner.RunAsync(localRoot, "-c core.quotepath=false status --porcelain=v1 -b --untracked-files=all", GetNewCancellationToken()).ConfigureAwait(true);
                 if (!status.Success)
                     throw new InvalidOperationException("git status failed: " + (status.StdErr ?? status.StdOut).Trim());
 
@@ -124,7 +123,7 @@ namespace Pelvonia.Cad.Panel.UI
 
                 // Get commit history
                 var commitHistory = new List<(string hash, string author, string date, string time, string message, bool isRemote)>();
-                var remoteCommitHistory = new List<(string hash, string author, string date, string time, string message)>();
+                var outgoingCommits = new List<(string hash, string author, string date, string time, string message)>();
                 var localHashes = new HashSet<string>();
                 try
                 {
@@ -188,14 +187,14 @@ namespace Pelvonia.Cad.Panel.UI
                                 var dateTimeParts = parts[2].Trim('"').Split(' ');
                                 var date = dateTimeParts.Length > 0 ? dateTimeParts[0] : "";
                                 var time = dateTimeParts.Length > 1 ? dateTimeParts[1] : "";
-                                remoteCommitHistory.Add((parts[0], parts[1], date, time, parts[3]));
+                                outgoingCommits.Add((parts[0], parts[1], date, time, parts[3]));
                             }
                         }
                     }
                 }
                 catch { /* ignore */ }
 
-                UpdateRepoCommitHistory(commitHistory, remoteCommitHistory, currentBranch);
+                UpdateRepoCommitHistory(commitHistory, outgoingCommits, currentBranch);
 
                 var lines = (status.StdOut ?? "").Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
                 var header = lines.FirstOrDefault(l => l.StartsWith("## ", StringComparison.OrdinalIgnoreCase)) ?? "## (unknown)";

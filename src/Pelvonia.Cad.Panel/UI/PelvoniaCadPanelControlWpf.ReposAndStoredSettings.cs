@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using Pelvonia.Cad.Panel.Constants;
 using SyroMex;
 using SyroMex.Models;
 using Pelvonia.Cad.Panel.Security;
@@ -58,8 +59,7 @@ namespace Pelvonia.Cad.Panel.UI
 			}
 			catch (Exception ex)
 			{
-				var errorMessage = "Error loading repositories: " + ex.Message;
-				SetSettingsStatus(errorMessage, false);
+				SetSettingsStatus("Error loading repositories: " + ex.Message, false);
 				LogError(ex);
 			}
 		}
@@ -364,7 +364,7 @@ namespace Pelvonia.Cad.Panel.UI
 		{
 			var raw = (input ?? "").Trim();
 			if (string.IsNullOrWhiteSpace(raw)) return "";
-			if (!raw.Contains("://", StringComparison.Ordinal)) raw = "https://" + raw;
+			if (!raw.Contains("://", StringComparison.Ordinal)) raw = NetworkConstants.HttpsProtocol + raw;
 			return raw.TrimEnd('/');
 		}
 
@@ -372,8 +372,8 @@ namespace Pelvonia.Cad.Panel.UI
 		{
 			var s = (input ?? "").Trim();
 			if (string.IsNullOrWhiteSpace(s)) return "";
-			if (s.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) s = s.Substring("https://".Length);
-			else if (s.StartsWith("http://", StringComparison.OrdinalIgnoreCase)) s = s.Substring("http://".Length);
+			if (s.StartsWith(NetworkConstants.HttpsProtocol, StringComparison.OrdinalIgnoreCase)) s = s.Substring(NetworkConstants.HttpsProtocol.Length);
+			else if (s.StartsWith(NetworkConstants.HttpProtocol, StringComparison.OrdinalIgnoreCase)) s = s.Substring(NetworkConstants.HttpProtocol.Length);
 			return s.Trim().TrimEnd('/');
 		}
 
@@ -558,9 +558,9 @@ namespace Pelvonia.Cad.Panel.UI
 				}
 			}
 
-			var blockNames = PelvoniaConfParser.LoadPelvoniaConf(repoRoot, _isLoggedIn);
-			var identificationBlockNames = blockNames.IdentificationBlockNames;
-			var linkBlockNames = blockNames.LinkBlockNames;
+			var pelvoniaConf = PelvoniaConfParser.LoadPelvoniaConf(repoRoot, _isLoggedIn);
+			var identificationBlockNames = pelvoniaConf.IdentificationBlockNames;
+			var linkBlockNames = pelvoniaConf.LinkBlockNames;
 
 			// Get saved selections for current repo
 			var savedSelection = GetRepoBlockSelection(_activeRepoId);
@@ -569,7 +569,7 @@ namespace Pelvonia.Cad.Panel.UI
 			if (CmbIdentificationBlock != null)
 			{
 				CmbIdentificationBlock.Items.Clear();
-				CmbIdentificationBlock.Items.Add("no block selected");
+				CmbIdentificationBlock.Items.Add(NoIdentificationBlockOption);
 				foreach (var block in identificationBlockNames)
 				{
 					CmbIdentificationBlock.Items.Add(block);
@@ -578,7 +578,7 @@ namespace Pelvonia.Cad.Panel.UI
 				// Restore saved selection if it exists
 				var savedIdBlock = savedSelection?.IdentificationBlock;
 				int selectedIndex = 0;
-				if (!string.IsNullOrWhiteSpace(savedIdBlock) && savedIdBlock != "no block selected")
+				if (!string.IsNullOrWhiteSpace(savedIdBlock) && savedIdBlock != NoIdentificationBlockOption)
 				{
 					for (int i = 0; i < CmbIdentificationBlock.Items.Count; i++)
 					{
@@ -601,7 +601,7 @@ namespace Pelvonia.Cad.Panel.UI
 			if (CmbLinkBlock != null)
 			{
 				CmbLinkBlock.Items.Clear();
-				CmbLinkBlock.Items.Add("no block selected");
+				CmbLinkBlock.Items.Add(NoLinkBlockOption);
 				foreach (var block in linkBlockNames)
 				{
 					CmbLinkBlock.Items.Add(block);
@@ -611,7 +611,7 @@ namespace Pelvonia.Cad.Panel.UI
 				var linkBlockSelection = savedSelection?.LinkBlock;
 				
 				int selectedIndex = 0;
-				if (!string.IsNullOrWhiteSpace(linkBlockSelection) && linkBlockSelection != "no block selected")
+				if (!string.IsNullOrWhiteSpace(linkBlockSelection) && linkBlockSelection != NoLinkBlockOption)
 				{
 					for (int i = 0; i < CmbLinkBlock.Items.Count; i++)
 					{
@@ -636,7 +636,7 @@ namespace Pelvonia.Cad.Panel.UI
 			if (BtnInsertIdentificationBlock != null)
 			{
 				string? selectedBlock = CmbIdentificationBlock?.SelectedItem?.ToString();
-				bool hasValidSelection = !string.IsNullOrWhiteSpace(selectedBlock) && selectedBlock != "no block selected";
+				bool hasValidSelection = !string.IsNullOrWhiteSpace(selectedBlock) && selectedBlock != NoIdentificationBlockOption;
 				BtnInsertIdentificationBlock.IsEnabled = hasValidSelection;
 				if (hasValidSelection)
 				{
@@ -657,7 +657,7 @@ namespace Pelvonia.Cad.Panel.UI
 			if (BtnInsertLinkBlock != null)
 			{
 				string? selectedBlock = CmbLinkBlock?.SelectedItem?.ToString();
-				bool hasValidSelection = !string.IsNullOrWhiteSpace(selectedBlock) && selectedBlock != "no block selected";
+				bool hasValidSelection = !string.IsNullOrWhiteSpace(selectedBlock) && selectedBlock != NoLinkBlockOption;
 				BtnInsertLinkBlock.IsEnabled = hasValidSelection;
 				if (hasValidSelection)
 				{
@@ -723,7 +723,7 @@ namespace Pelvonia.Cad.Panel.UI
 		private void BtnInsertIdentificationBlock_Click(object sender, RoutedEventArgs e)
 		{
 			string? selectedBlock = CmbIdentificationBlock?.SelectedItem?.ToString();
-			if (string.IsNullOrWhiteSpace(selectedBlock) || selectedBlock == "no block selected")
+			if (string.IsNullOrWhiteSpace(selectedBlock) || selectedBlock == NoIdentificationBlockOption)
 			{
 				SetSettingsStatus("Please select an identification block first.", false);
 				return;
@@ -735,7 +735,7 @@ namespace Pelvonia.Cad.Panel.UI
 		private void BtnInsertLinkBlock_Click(object sender, RoutedEventArgs e)
 		{
 			string? selectedBlock = CmbLinkBlock?.SelectedItem?.ToString();
-			if (string.IsNullOrWhiteSpace(selectedBlock) || selectedBlock == "no block selected")
+			if (string.IsNullOrWhiteSpace(selectedBlock) || selectedBlock == NoLinkBlockOption)
 			{
 				SetSettingsStatus("Please select a link block first.", false);
 				return;

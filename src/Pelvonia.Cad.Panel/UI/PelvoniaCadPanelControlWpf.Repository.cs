@@ -88,9 +88,8 @@ namespace Pelvonia.Cad.Panel.UI
 
             await EnsureGitIdentitySetAsync().ConfigureAwait(true);
 
-            var sessionCookie = await _client.GetSessionCookieAsync(
+            _sessionCookie = await _client.GetSessionCookieAsync(
                 _session.Database, _session.Username, _password ?? "", GetNewCancellationToken()).ConfigureAwait(true);
-            _sessionCookie = sessionCookie;
             return await _client.GetGitAccessAsync(repoId, _sessionCookie, GetNewCancellationToken()).ConfigureAwait(true);
         }
 
@@ -158,7 +157,7 @@ namespace Pelvonia.Cad.Panel.UI
                 {
                     AppendRepoStatus("Clone: already cloned.", isError: false);
                     UpdateRepoChangedFiles(new List<(char status, string path)>());
-                    UpdateRepoCommitHistory(new List<(string, string, string, string, string, bool)>(), new List<(string authorEmail, string oldName, string oldEmail, string newName, string newEmail)>(), "");
+                    UpdateRepoCommitHistory(new List<(string, string, string, string, string, bool)>(), new List<(string, string, string, string, string)>(), "");
                     return;
                 }
 
@@ -205,11 +204,11 @@ namespace Pelvonia.Cad.Panel.UI
             if (!GitRunner.IsLfsAvailable())
             {
                 AppendRepoStatus("⚠ Git LFS is not installed. Large files may not be available.", isError: false);
-                AppendRepoStatus("Install Git LFS: https://git-lfs.com", isError: false);
+                AppendRepoStatus($"Install Git LFS: {GitLfsDownloadUrl}", isError: false);
                 MessageBox.Show(
                     "This repository uses Git LFS (Large File Storage) for large files like DWG.\n\n" +
                     "Git LFS is not installed on this computer.\n\n" +
-                    "Please install Git LFS from: https://git-lfs.com\n\n" +
+                    $"Please install Git LFS from: {GitLfsDownloadUrl}\n\n" +
                     "After installation, restart the application.",
                     "Git LFS Required",
                     MessageBoxButton.OK,
@@ -313,8 +312,7 @@ namespace Pelvonia.Cad.Panel.UI
         }
 
         /// <summary>
-        /// Shows/hides the fetch orbit indicator on the repo status line.
-        /// Call Begin once, End via Dispose when the fetch completes.
+        /// Shows the fetch progress bar on the repo status line until the returned object is disposed.
         /// </summary>
         private IDisposable StartRepoFetchIndicator(string status)
         {
@@ -347,10 +345,10 @@ namespace Pelvonia.Cad.Panel.UI
             status switch
             {
                 'M' => StatusModifiedBrush,    // Orange
-                'U' => StatusUntrackedBrush,   // ForegroundLight
+                'U' => StatusUntrackedBrush,   // Grey-brown
                 'D' => StatusDeletedBrush,     // Red
                 'A' => StatusAddedBrush,       // Green
-                'R' => StatusRenamedBrush,     // Yellow
+                'R' => StatusRenamedBrush,     // Blue
                 _ => ColorConstants.ForegroundLightBrush
             };
 
@@ -568,10 +566,9 @@ namespace Pelvonia.Cad.Panel.UI
                 Foreground = color,
                 FontSize = 16
             };
-            var inlines = textBlock.Inlines;
             var countRun = new Run($"{arrow}{count}");
             countRun.FontWeight = FontWeights.Bold;
-            inlines.Add(countRun);
+            textBlock.Inlines.Add(countRun);
             return textBlock;
         }
 

@@ -127,7 +127,7 @@ namespace Pelvonia.Cad.Panel.UI
                     }
                     else if (TabControlRepos.SelectedIndex == 1) // New Repository tab
                     {
-                        await RunSafeAsync(async () => await ExpCreateRepo_Expanded().ConfigureAwait(true));
+                        await RunSafeAsync(async () => await LoadCreateRepoSubcodesAsync().ConfigureAwait(true));
                     }
                 };
             }
@@ -499,8 +499,7 @@ namespace Pelvonia.Cad.Panel.UI
             }
 
             var repoComboBox = SettingsTabControl?.RepoSelectComboBox;
-            var repoIdObj = repoComboBox?.SelectedValue;
-            var selectedRepoId = (repoIdObj is int id) ? id : 0;
+            var selectedRepoId = repoComboBox?.SelectedValue is int id ? id : 0;
 
             if (selectedRepoId <= 0)
             {
@@ -651,7 +650,7 @@ namespace Pelvonia.Cad.Panel.UI
             }
         }
 
-        private async Task ExpCreateRepo_Expanded()
+        private async Task LoadCreateRepoSubcodesAsync()
         {
             if (_session == null || _client == null)
             {

@@ -87,7 +87,7 @@ namespace Pelvonia.Cad.Panel.UI
                     // Reserve this name for this batch
                     existingNames.Add(candidateName);
 
-                    // Build KeyValueList with the new COMPONENT_NAME and the entity's other keys
+                    // Build the XData values with the new COMPONENT_NAME and the entity's other keys
                     var values = WithComponentName(entity, candidateName);
 
                     if (_xdataCad.WriteXDataForApp(entity, "pelvonia.cad", values, out var err))
@@ -170,7 +170,7 @@ namespace Pelvonia.Cad.Panel.UI
                 return;
             }
 
-            // Convert ComponentName, Attributes, and RawXDataPairs to KeyValueList format
+            // Convert ComponentName, Attributes, and RawXDataPairs to XData values
             var values = ConvertComponentModelToKeyValuePairs();
 
             // Save to selected entities
@@ -288,8 +288,7 @@ namespace Pelvonia.Cad.Panel.UI
                 // Check if this entity has the conflicting component name
                 if (string.Equals(item.ComponentName, componentName, StringComparison.OrdinalIgnoreCase))
                 {
-                    string errorMessage = $"COMPONENT_NAME '{componentName}' already exists on another entity in Model space (Handle: {item.HandleHex}, Type: {item.EntityType}). Each component name must be unique among Model space entities.";
-                    return errorMessage;
+                    return $"COMPONENT_NAME '{componentName}' already exists on another entity in Model space (Handle: {item.HandleHex}, Type: {item.EntityType}). Each component name must be unique among Model space entities.";
                 }
             }
 
