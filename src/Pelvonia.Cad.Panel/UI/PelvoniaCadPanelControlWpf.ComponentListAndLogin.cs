@@ -110,8 +110,8 @@ namespace Pelvonia.Cad.Panel.UI
 
             EnsureClient(normalizedUrl);
             var client = _client ?? throw new InvalidOperationException("Odoo client not initialized.");
-            var loginResponse = await client.LoginAsync(db, user, pass, GetNewCancellationToken()).ConfigureAwait(true);
-            _session = new OdooSession(normalizedUrl, db, loginResponse, user);
+            var uid = await client.LoginAsync(db, user, pass, GetNewCancellationToken()).ConfigureAwait(true);
+            _session = new OdooSession(normalizedUrl, db, uid, user);
             _password = pass; // Store password temporarily for session
             _baseUrl = normalizedUrl;
             _isLoggedIn = true;
