@@ -31,6 +31,7 @@ namespace Bricscad.ApplicationServices
         private int _count;
 
         public event DocumentCollectionEventHandler? DocumentActivated;
+        public event DocumentCollectionEventHandler? DocumentToBeDestroyed;
 
         public Document? MdiActiveDocument
         {
@@ -47,6 +48,13 @@ namespace Bricscad.ApplicationServices
             var doc = new Document($"Drawing{++_count}.dwg");
             MdiActiveDocument = doc;
             return doc;
+        }
+
+        /// <summary>The user closes the drawing: it is destroyed, and none is active when it was the active one.</summary>
+        public void Close(Document doc)
+        {
+            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(doc));
+            if (_active == doc) _active = null;
         }
     }
 

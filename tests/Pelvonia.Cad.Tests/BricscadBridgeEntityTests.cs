@@ -166,6 +166,27 @@ public class BricscadBridgeEntityTests
     }
 
     [Fact]
+    public void A_closed_drawing_is_let_go_by_the_selection_subscriber()
+    {
+        _bridge.SubscribeToSelectionChanges(() => { });
+
+        var closed = OpenAndClose();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        GC.Collect();
+
+        Assert.False(closed.IsAlive);
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static WeakReference OpenAndClose()
+    {
+        var doc = StandInDrawing.New();
+        Application.DocumentManager.Close(doc);
+        return new WeakReference(doc);
+    }
+
+    [Fact]
     public void A_block_drawing_saved_by_the_stand_in_is_inserted_at_picked_points_with_its_attributes()
     {
         string folder = Directory.CreateTempSubdirectory("pelvonia-dwg").FullName;

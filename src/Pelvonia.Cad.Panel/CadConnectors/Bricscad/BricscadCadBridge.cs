@@ -426,6 +426,7 @@ internal sealed class BricscadCadBridge : IXDataCadBridge
                 _selectionChangedCallback?.Invoke();
                 _layoutChangedCallback?.Invoke();
             };
+            documents.DocumentToBeDestroyed += (_, e) => _watchedDocuments.Remove(e.Document);
         }
         if (documents.MdiActiveDocument != null) WatchDocument(documents.MdiActiveDocument);
     }
