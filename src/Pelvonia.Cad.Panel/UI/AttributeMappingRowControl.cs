@@ -91,6 +91,7 @@ namespace Pelvonia.Cad.Panel.UI
                 _configComboBox.BorderBrush = Brushes.Transparent;
                 _configComboBox.Padding = new Thickness(6, 0, 6, 0);
                 _configComboBox.IsEditable = true;
+                TextSearch.SetTextPath(_configComboBox, "Text");
             }
             
             _configComboBox.SelectionChanged += OnSelectionChanged;

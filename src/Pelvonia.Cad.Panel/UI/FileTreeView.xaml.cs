@@ -104,7 +104,7 @@ namespace Pelvonia.Cad.Panel.UI
 
                 if (item.IsFolder)
                 {
-                    if (Directory.Exists(newPath))
+                    if (Directory.Exists(newPath) && !string.Equals(newPath, item.Path, StringComparison.OrdinalIgnoreCase))
                     {
                         MessageBox.Show(
                             $"A folder with the name '{newName}' already exists.",
@@ -118,7 +118,7 @@ namespace Pelvonia.Cad.Panel.UI
                 }
                 else
                 {
-                    if (File.Exists(newPath))
+                    if (File.Exists(newPath) && !string.Equals(newPath, item.Path, StringComparison.OrdinalIgnoreCase))
                     {
                         MessageBox.Show(
                             $"A file with the name '{newName}' already exists.",

@@ -538,9 +538,9 @@ namespace Pelvonia.Cad.Panel.UI
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // Silently ignore errors when loading pelvonia.conf
+                AppendSettingsStatus("Could not load pelvonia.conf: " + ex.Message, isError: true);
             }
         }
 
@@ -735,12 +735,16 @@ namespace Pelvonia.Cad.Panel.UI
                         continue;
                     }
 
-                    if (_xdataCad.WriteXDataForApp(entityRef, "pelvonia.cad", emptyList, out _))
+                    if (_xdataCad.WriteXDataForApp(entityRef, "pelvonia.cad", emptyList, out var clearError))
                     {
                         if (!string.IsNullOrWhiteSpace(entityRef.HandleHex))
                         {
                             clearedHandles.Add(entityRef.HandleHex!);
                         }
+                    }
+                    else
+                    {
+                        AppendXDataStatus($"Entity {entityRef.HandleHex}: clearing XData failed: {clearError}", isError: true);
                     }
                 }
 

@@ -571,7 +571,7 @@ namespace Pelvonia.Cad.Panel.UI
                     if (error.Contains("index.lock") || error.Contains("Another git process"))
                     {
                         string lockPath = System.IO.Path.Combine(localRoot, ".git", "index.lock");
-                        if (System.IO.File.Exists(lockPath))
+                        if (System.IO.File.Exists(lockPath) && (System.DateTime.UtcNow - System.IO.File.GetLastWriteTimeUtc(lockPath)).TotalMinutes > 5)
                         {
                             try
                             {
@@ -581,7 +581,7 @@ namespace Pelvonia.Cad.Panel.UI
                                 if (!addResult.Success)
                                     throw new System.InvalidOperationException("git add failed after removing lock: " + (addResult.StdErr ?? addResult.StdOut).Trim() + "\n\nAnother git process may be running. Close any Git GUI tools, editors, or terminals and try again.");
                             }
-                            catch (System.Exception unlockEx)
+                            catch (System.Exception unlockEx) when (unlockEx is System.IO.IOException or System.UnauthorizedAccessException)
                             {
                                 throw new System.InvalidOperationException($"git add failed: {error}\n\nCould not remove index.lock file: {unlockEx.Message}\n\nPlease manually delete:\n{lockPath}");
                             }
@@ -819,7 +819,7 @@ namespace Pelvonia.Cad.Panel.UI
                 if (!string.IsNullOrWhiteSpace(selectedType))
                 {
                     string compType = (comp.ComponentType ?? "").Trim();
-                    if (compType != selectedType) continue;
+                    if (!string.Equals(compType, selectedType, System.StringComparison.OrdinalIgnoreCase)) continue;
                 }
 
                 string name = (comp.Name ?? "").Trim();

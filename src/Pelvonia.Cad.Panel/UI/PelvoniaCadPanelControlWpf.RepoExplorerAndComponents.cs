@@ -672,7 +672,7 @@ namespace Pelvonia.Cad.Panel.UI
                 };
                 _refreshTimer.Tick += (s, e) =>
                 {
-                    _refreshTimer.Stop();
+                    ((System.Windows.Threading.DispatcherTimer)s!).Stop();
                     if (_treeRefreshPending)
                     {
                         _treeRefreshPending = false;
@@ -736,10 +736,11 @@ namespace Pelvonia.Cad.Panel.UI
 
             _treeRefreshPending = true;
 
-            if (_refreshTimer != null)
+            var refreshTimer = _refreshTimer;
+            if (refreshTimer != null)
             {
-                _refreshTimer.Stop();
-                _refreshTimer.Start();
+                refreshTimer.Stop();
+                refreshTimer.Start();
             }
         }
 
@@ -815,7 +816,7 @@ namespace Pelvonia.Cad.Panel.UI
                     GetNewCancellationToken()).ConfigureAwait(true);
 
                 if (repo == null || repo.Id <= 0)
-                    throw new InvalidOperationException("Stored repository not found.");
+                    throw new KeyNotFoundException("Stored repository not found.");
 
                 _activeRepoId = repo.Id;
                 _activeRepoDisplay = repo.RepositoryFullName ?? repo.RepoName ?? $"Repo {repo.Id}";
@@ -850,12 +851,16 @@ namespace Pelvonia.Cad.Panel.UI
                 UpdateRepoExplorerForActiveRepo();
                 RefreshStaticXDataKeys();
             }
-            catch
+            catch (KeyNotFoundException)
             {
                 // Stored settings can point at a deleted repository; clear the selection.
                 ClearActiveRepoSelectionAndPersist();
                 UpdateRepoTabForSelection();
                 UpdateRepoExplorerForActiveRepo();
+            }
+            catch (Exception ex)
+            {
+                ShowError(ex);
             }
         }
     }

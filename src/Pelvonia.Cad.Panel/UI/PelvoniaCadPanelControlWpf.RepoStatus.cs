@@ -134,7 +134,7 @@ namespace Pelvonia.Cad.Panel.UI
                         var logLines = (logResult.StdOut ?? "").Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
                         foreach (var logLine in logLines)
                         {
-                            var parts = (logLine ?? "").Trim().Split('|');
+                            var parts = (logLine ?? "").Trim().Split('|', 4);
                             if (parts.Length >= 4)
                             {
                                 var dateTimeParts = parts[2].Trim('"').Split(' ');
@@ -158,7 +158,7 @@ namespace Pelvonia.Cad.Panel.UI
                         var insertIndex = 0;
                         foreach (var logLine in incomingLines)
                         {
-                            var parts = (logLine ?? "").Trim().Split('|');
+                            var parts = (logLine ?? "").Trim().Split('|', 4);
                             if (parts.Length >= 4 && !localHashes.Contains(parts[0]))
                             {
                                 var dateTimeParts = parts[2].Trim('"').Split(' ');
@@ -181,7 +181,7 @@ namespace Pelvonia.Cad.Panel.UI
                         var outgoingLines = (outgoingResult.StdOut ?? "").Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
                         foreach (var logLine in outgoingLines)
                         {
-                            var parts = (logLine ?? "").Trim().Split('|');
+                            var parts = (logLine ?? "").Trim().Split('|', 4);
                             if (parts.Length >= 4)
                             {
                                 var dateTimeParts = parts[2].Trim('"').Split(' ');

@@ -373,7 +373,6 @@ namespace Pelvonia.Cad.Panel.UI
 			var s = (input ?? "").Trim();
 			if (string.IsNullOrWhiteSpace(s)) return "";
 			if (s.StartsWith(NetworkConstants.HttpsProtocol, StringComparison.OrdinalIgnoreCase)) s = s.Substring(NetworkConstants.HttpsProtocol.Length);
-			else if (s.StartsWith(NetworkConstants.HttpProtocol, StringComparison.OrdinalIgnoreCase)) s = s.Substring(NetworkConstants.HttpProtocol.Length);
 			return s.Trim().TrimEnd('/');
 		}
 
@@ -557,6 +556,8 @@ namespace Pelvonia.Cad.Panel.UI
 					repoRoot = null; // Invalid path, use base config
 				}
 			}
+			if (repoRoot == null)
+				LoadComponentAttributesFromConfig("");
 
 			var pelvoniaConf = PelvoniaConfParser.LoadPelvoniaConf(repoRoot, _isLoggedIn);
 			var identificationBlockNames = pelvoniaConf.IdentificationBlockNames;

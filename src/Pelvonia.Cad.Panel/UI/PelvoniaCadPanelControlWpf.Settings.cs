@@ -428,7 +428,10 @@ namespace Pelvonia.Cad.Panel.UI
                 if (selectedTab?.Name == "TabRepository")
                     _ = RunSafeAsync(async () => await RepoStatusAsync().ConfigureAwait(true));
             }
-            catch { }
+            catch (Exception ex)
+            {
+                AppendRepoStatus("Update of the Repository tab failed: " + ex.Message, isError: true);
+            }
         }
 
         private void Settings_SetLoggedInState(bool isLoggedIn)

@@ -297,7 +297,7 @@ namespace Pelvonia.Cad.Panel.UI
 
                 if (!string.IsNullOrWhiteSpace(selectedType))
                 {
-                    if ((comp.ComponentType ?? "").Trim() != selectedType) return false;
+                    if (!string.Equals((comp.ComponentType ?? "").Trim(), selectedType, StringComparison.OrdinalIgnoreCase)) return false;
                 }
 
                 if (!string.IsNullOrWhiteSpace(filterText))
@@ -384,6 +384,7 @@ namespace Pelvonia.Cad.Panel.UI
                 if (backgroundColor.A == 0) backgroundColor = System.Windows.Media.Color.FromArgb(255, backgroundColor.R, backgroundColor.G, backgroundColor.B);
                 if (foregroundColor.A == 0) foregroundColor = System.Windows.Media.Color.FromArgb(255, foregroundColor.R, foregroundColor.G, foregroundColor.B);
                 this.Background = new System.Windows.Media.SolidColorBrush(backgroundColor);
+                this.Foreground = new System.Windows.Media.SolidColorBrush(foregroundColor);
             }
             catch
             {
